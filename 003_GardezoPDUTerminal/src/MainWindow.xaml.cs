@@ -77,21 +77,21 @@ namespace Gardezo.PDUTerminal
 
             ///Setting the default value for device type
             cbo_psuSelect.ItemsSource = Enum.GetValues(typeof(DrasaTec.PDU_1.Psu));
-            // PSUI and Port.All are the defaults, so the Set buttons start out writing to every
+            // AllPsus and Port.AllPorts are the defaults, so the Set buttons start out writing to every
             // supply and every port.
-            cbo_psuSelect.SelectedItem = DrasaTec.PDU_1.Psu.PSUI;
+            cbo_psuSelect.SelectedItem = DrasaTec.PDU_1.Psu.AllPsus;
 
             cbo_psuParamSelect.ItemsSource = Enum.GetValues(typeof(DrasaTec.PDU_1.PsuParam));
             cbo_psuParamSelect.SelectedIndex = 0;
 
             cbo_portSelect.ItemsSource = Enum.GetValues(typeof(DrasaTec.PDU_1.Port));
-            cbo_portSelect.SelectedItem = DrasaTec.PDU_1.Port.All;
+            cbo_portSelect.SelectedItem = DrasaTec.PDU_1.Port.AllPorts;
 
             cbo_portParamSelect.ItemsSource = Enum.GetValues(typeof(DrasaTec.PDU_1.PortParam));
             cbo_portParamSelect.SelectedIndex = 0;
 
             cbo_commonParamSelect.ItemsSource = Enum.GetValues(typeof(DrasaTec.PDU_1.CommonParam));
-            cbo_commonParamSelect.SelectedItem = DrasaTec.PDU_1.CommonParam.MajorFaultRetries;
+            cbo_commonParamSelect.SelectedItem = DrasaTec.PDU_1.CommonParam.MajorFaultRetry_min;
 
             // Tabs are matched by header text, so renaming "Interface" in the XAML would hide that
             // tab as well. The hidden items remain in the control, and OnGUIUpdate keeps writing
@@ -241,12 +241,12 @@ namespace Gardezo.PDUTerminal
                     m_pduManager.Connect(portName);
 
                     // The six alarm objects are fetched again on every tick in OnGUIUpdate.
-                    alarmsport1 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port1).Alarms;
-                    alarmsport2 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port2).Alarms;
-                    alarmsport3 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port3).Alarms;
-                    alarmsport4 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port4).Alarms;
-                    alarmsport5 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port5).Alarms;
-                    alarmsport6 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port6).Alarms;
+                    alarmsport1 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port1).Alarms;
+                    alarmsport2 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port2).Alarms;
+                    alarmsport3 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port3).Alarms;
+                    alarmsport4 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port4).Alarms;
+                    alarmsport5 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port5).Alarms;
+                    alarmsport6 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port6).Alarms;
 
                     checkBox4.IsChecked = alarmsport1.CurrentHigh;
                     checkBox5.IsChecked = alarmsport1.CurrentLow;
@@ -261,38 +261,38 @@ namespace Gardezo.PDUTerminal
 
                     // xamNumericEditor3, 10 and 17 are the all-ports editors and are seeded from
                     // port 1. In each group, the next six editors map to ports 1 to 6 in order.
-                    xamNumericEditor3.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port1).TargetCurrent_mA;
-                    xamNumericEditor4.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port1).TargetCurrent_mA;
-                    xamNumericEditor5.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port2).TargetCurrent_mA;
-                    xamNumericEditor6.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port3).TargetCurrent_mA;
-                    xamNumericEditor7.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port4).TargetCurrent_mA;
-                    xamNumericEditor8.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port5).TargetCurrent_mA;
-                    xamNumericEditor9.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port6).TargetCurrent_mA;
+                    xamNumericEditor3.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port1).TargetCurrent_mA;
+                    xamNumericEditor4.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port1).TargetCurrent_mA;
+                    xamNumericEditor5.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port2).TargetCurrent_mA;
+                    xamNumericEditor6.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port3).TargetCurrent_mA;
+                    xamNumericEditor7.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port4).TargetCurrent_mA;
+                    xamNumericEditor8.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port5).TargetCurrent_mA;
+                    xamNumericEditor9.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port6).TargetCurrent_mA;
 
-                    xamNumericEditor10.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port1).CustMinLearnCurrent_mA;
-                    xamNumericEditor11.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port1).CustMinLearnCurrent_mA;
-                    xamNumericEditor12.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port2).CustMinLearnCurrent_mA;
-                    xamNumericEditor13.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port3).CustMinLearnCurrent_mA;
-                    xamNumericEditor14.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port4).CustMinLearnCurrent_mA;
-                    xamNumericEditor15.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port5).CustMinLearnCurrent_mA;
-                    xamNumericEditor16.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port6).CustMinLearnCurrent_mA;
+                    xamNumericEditor10.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port1).CustMinLearnCurrent_mA;
+                    xamNumericEditor11.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port1).CustMinLearnCurrent_mA;
+                    xamNumericEditor12.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port2).CustMinLearnCurrent_mA;
+                    xamNumericEditor13.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port3).CustMinLearnCurrent_mA;
+                    xamNumericEditor14.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port4).CustMinLearnCurrent_mA;
+                    xamNumericEditor15.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port5).CustMinLearnCurrent_mA;
+                    xamNumericEditor16.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port6).CustMinLearnCurrent_mA;
 
-                    xamNumericEditor17.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port1).CustMaxLearnCurrent_mA;
-                    xamNumericEditor18.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port1).CustMaxLearnCurrent_mA;
-                    xamNumericEditor19.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port2).CustMaxLearnCurrent_mA;
-                    xamNumericEditor20.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port3).CustMaxLearnCurrent_mA;
-                    xamNumericEditor21.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port4).CustMaxLearnCurrent_mA;
-                    xamNumericEditor22.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port5).CustMaxLearnCurrent_mA;
-                    xamNumericEditor23.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port6).CustMaxLearnCurrent_mA;
+                    xamNumericEditor17.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port1).CustMaxLearnCurrent_mA;
+                    xamNumericEditor18.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port1).CustMaxLearnCurrent_mA;
+                    xamNumericEditor19.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port2).CustMaxLearnCurrent_mA;
+                    xamNumericEditor20.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port3).CustMaxLearnCurrent_mA;
+                    xamNumericEditor21.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port4).CustMaxLearnCurrent_mA;
+                    xamNumericEditor22.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port5).CustMaxLearnCurrent_mA;
+                    xamNumericEditor23.Value = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port6).CustMaxLearnCurrent_mA;
 
                     xamNumericEditor24.Value = m_pduManager.MajorFaultRetry_min;
 
                     // Because each all-ports editor is seeded from port 1 alone, it gets the thick
                     // border when any other port differs. With ports holding 500, 500, 500, 500,
                     // 500, 450, xamNumericEditor3 is marked.
-                    UpdateChangedIndicator(Convert.ToUInt16(xamNumericEditor3.Value), DrasaTec.PDU_1.Port.All, DrasaTec.PDU_1.PortParam.TargetCurrent_mA, xamNumericEditor3);
-                    UpdateChangedIndicator(Convert.ToUInt16(xamNumericEditor10.Value), DrasaTec.PDU_1.Port.All, DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA, xamNumericEditor10);
-                    UpdateChangedIndicator(Convert.ToUInt16(xamNumericEditor17.Value), DrasaTec.PDU_1.Port.All, DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA, xamNumericEditor17);
+                    UpdateChangedIndicator(Convert.ToUInt16(xamNumericEditor3.Value), DrasaTec.PDU_1.Port.AllPorts, DrasaTec.PDU_1.PortParam.TargetCurrent_mA, xamNumericEditor3);
+                    UpdateChangedIndicator(Convert.ToUInt16(xamNumericEditor10.Value), DrasaTec.PDU_1.Port.AllPorts, DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA, xamNumericEditor10);
+                    UpdateChangedIndicator(Convert.ToUInt16(xamNumericEditor17.Value), DrasaTec.PDU_1.Port.AllPorts, DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA, xamNumericEditor17);
                 }
                 catch (Exception ex)
                 {
@@ -389,25 +389,26 @@ namespace Gardezo.PDUTerminal
             tabControl2.IsEnabled = true;
             m_deviceListCombo.IsEnabled = false;
             m_connectViaSerialCB.IsEnabled = false;
+            // UpdateValue does nothing unless the status label reads "Ready", so it is set here
+            // from the PDU as OnGUIUpdate would set it.
+            m_readyLbl.Content = m_pduManager.Info.Ready ? "Ready" : "Busy";
             DrasaTec.PDU_1.Psu psuEnum;
-            // If the text does not parse, TryParse leaves the enum at its zero value. PSUI is also
+            // If the text does not parse, TryParse leaves the enum at its zero value. AllPsus is also
             // mapped to the zero value, so a single supply is read even when the selection means
             // all supplies.
             Enum.TryParse(cbo_psuSelect.SelectedValue.ToString(), out psuEnum);
-            if (psuEnum == (DrasaTec.PDU_1.Psu.PSUI))
+            if (psuEnum == (DrasaTec.PDU_1.Psu.AllPsus))
             {
                 psuEnum = 0;
             }
             DrasaTec.PDU_1.PsuParam psuParamEnum;
             Enum.TryParse(cbo_psuParamSelect.SelectedValue.ToString(), out psuParamEnum);
-            // UpdateValue does nothing unless the status label already reads "Ready". That text is
-            // set from the timer's poll results, not here.
             UpdateValue(psuEnum, psuParamEnum, xne_psuParamValue);
 
             DrasaTec.PDU_1.Port portEnum;
             Enum.TryParse(cbo_portSelect.SelectedValue.ToString(), out portEnum);
-            // Port.All is mapped to the enum's zero value, so a single port is read.
-            if (portEnum == (DrasaTec.PDU_1.Port.All))
+            // Port.AllPorts is mapped to the enum's zero value, so a single port is read.
+            if (portEnum == (DrasaTec.PDU_1.Port.AllPorts))
             {
                 portEnum = 0;
             }
@@ -428,7 +429,7 @@ namespace Gardezo.PDUTerminal
             TimeSpan psuOffTime = new TimeSpan(psuFaultLog.faultTime.Days, psuFaultLog.faultTime.Hours, psuFaultLog.faultTime.Minutes, psuFaultLog.faultTime.Seconds);
 
             // A last-fault record in state OK is treated as no fault logged.
-            if (psuFaultLog.state == DrasaTec.PDU_1.PsuStates.OK)
+            if (psuFaultLog.state == DrasaTec.PDU_1.PsuStates.Enabled)
             {
                 lbl_lastPsuFault.Content = "None";
             }
@@ -440,7 +441,7 @@ namespace Gardezo.PDUTerminal
             DrasaTec.PDU_1.PortFault portFaultLog = m_pduManager.LastPortFault;
             TimeSpan portOffTime = new TimeSpan(portFaultLog.faultTime.Days, portFaultLog.faultTime.Hours, portFaultLog.faultTime.Minutes, portFaultLog.faultTime.Seconds);
 
-            if (portFaultLog.state == DrasaTec.PDU_1.PortStates.OK)
+            if (portFaultLog.state == DrasaTec.PDU_1.PortStates.Startup)
             {
                 lbl_lastPortFault.Content = "None";
             }
@@ -453,7 +454,7 @@ namespace Gardezo.PDUTerminal
             lbl_fanOnTime.Content = fanOnTime.ToString(@"c");
 
             // Any mode other than FixedCurrent is shown as Learning.
-            if (m_pduManager.OperatingMode == DrasaTec.PDU_1.Modes.FixedCurrent)
+            if (m_pduManager.OperatingMode == DrasaTec.PDU_1.Modes.Fixed)
             {
                 btn_Mode.Content = "MODE:= Fixed";
 
@@ -463,7 +464,7 @@ namespace Gardezo.PDUTerminal
                 btn_Mode.Content = "MODE:= Learning";
             }
 
-            ushort adcScaleFactor = m_pduManager.GetAdcScaleFactor(DrasaTec.PDU_1.AdcType.ADC_LTC1863);
+            DrasaTec.PDU_1.AdcScaling adcScaleFactor = m_pduManager.GetAdcScaleFactor(DrasaTec.PDU_1.AdcType.portVoltage);
             DrasaTec.PDU_1.AdcSpeedSetting adcSetting = m_pduManager.AdcRegisterSetting;
             ushort adcAverager = m_pduManager.AdcAveraging;
 
@@ -555,17 +556,17 @@ namespace Gardezo.PDUTerminal
                     // list holds one state per individual supply, in ascending enum value.
                     foreach (DrasaTec.PDU_1.Psu psu in Enum.GetValues(typeof(DrasaTec.PDU_1.Psu)))
                     {
-                        if (psu == DrasaTec.PDU_1.Psu.PSUI)
+                        if (psu == DrasaTec.PDU_1.Psu.AllPsus)
                             continue;
 
                         psuStateVals.Add(m_pduManager.GetPsu(psu).State);
                     }
 
-                    // Port.All is skipped, so the list holds one state per individual port, in
+                    // Port.AllPorts is skipped, so the list holds one state per individual port, in
                     // ascending enum value.
                     foreach (DrasaTec.PDU_1.Port port in Enum.GetValues(typeof(DrasaTec.PDU_1.Port)))
                     {
-                        if (port == DrasaTec.PDU_1.Port.All)
+                        if (port == DrasaTec.PDU_1.Port.AllPorts)
                             continue;
 
                         portStateVals.Add(m_pduManager.GetPort(port).State);
@@ -808,12 +809,12 @@ namespace Gardezo.PDUTerminal
                 lbl_fanOnTime.Content = fOnTime.ToString(@"c");
                 lbl_pduOnTime.Content = fPDUOnTime.ToString(@"c");
 
-                alarmsport1 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port1).Alarms;
-                alarmsport2 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port2).Alarms;
-                alarmsport3 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port3).Alarms;
-                alarmsport4 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port4).Alarms;
-                alarmsport5 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port5).Alarms;
-                alarmsport6 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.port6).Alarms;
+                alarmsport1 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port1).Alarms;
+                alarmsport2 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port2).Alarms;
+                alarmsport3 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port3).Alarms;
+                alarmsport4 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port4).Alarms;
+                alarmsport5 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port5).Alarms;
+                alarmsport6 = m_pduManager.GetPort(DrasaTec.PDU_1.Port.Port6).Alarms;
 
                 // Check boxes 4 to 13 show port 1's alarm flags.
                 checkBox4.IsChecked = alarmsport1.CurrentHigh;
@@ -829,7 +830,7 @@ namespace Gardezo.PDUTerminal
 
                 TimeSpan psuOffTime = new TimeSpan(psuFault.faultTime.Days, psuFault.faultTime.Hours, psuFault.faultTime.Minutes, psuFault.faultTime.Seconds);
 
-                if (psuFault.state == DrasaTec.PDU_1.PsuStates.OK)
+                if (psuFault.state == DrasaTec.PDU_1.PsuStates.Enabled)
                 {
                     lbl_lastPsuFault.Content = "None";
                 }
@@ -840,7 +841,7 @@ namespace Gardezo.PDUTerminal
 
                 TimeSpan portOffTime = new TimeSpan(portFault.faultTime.Days, portFault.faultTime.Hours, portFault.faultTime.Minutes, portFault.faultTime.Seconds);
 
-                if (portFault.state == DrasaTec.PDU_1.PortStates.OK)
+                if (portFault.state == DrasaTec.PDU_1.PortStates.Startup)
                 {
                     lbl_lastPortFault.Content = "None";
                 }
@@ -994,7 +995,7 @@ namespace Gardezo.PDUTerminal
             // before anything is written.
             ushort paramValue = Convert.ToUInt16(xne_psuParamValue.Value);
 
-            if (psuEnum == DrasaTec.PDU_1.Psu.PSUI)
+            if (psuEnum == DrasaTec.PDU_1.Psu.AllPsus)
             {
                 m_pduManager.SetAllPsusParameter(psuParamEnum, paramValue);
             }
@@ -1024,7 +1025,7 @@ namespace Gardezo.PDUTerminal
             // values outside 0 to 65535 throw.
             ushort paramValue = Convert.ToUInt16(this.xne_portParamValue.Value);
 
-            if (portEnum == DrasaTec.PDU_1.Port.All)
+            if (portEnum == DrasaTec.PDU_1.Port.AllPorts)
             {
                 m_pduManager.SetAllPortsParameter(portParamEnum, paramValue);
             }
@@ -1110,7 +1111,7 @@ namespace Gardezo.PDUTerminal
         {
             if ((String)m_readyLbl.Content == "Ready")
             {
-                if (psu == DrasaTec.PDU_1.Psu.PSUI)
+                if (psu == DrasaTec.PDU_1.Psu.AllPsus)
                 {
                     psu = 0;
                 }
@@ -1120,16 +1121,16 @@ namespace Gardezo.PDUTerminal
                 m_pduManager.GetPsu(psu).RefreshFromPDU(param);
                 switch (param)
                 {
-                    case DrasaTec.PDU_1.PsuParam.Target:
+                    case DrasaTec.PDU_1.PsuParam.Target_mV:
                         editor.Value = m_pduManager.GetPsu(psu).Target_mV;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.TargetTolerance:
+                    case DrasaTec.PDU_1.PsuParam.TargetTolerance_mV:
                         editor.Value = m_pduManager.GetPsu(psu).TargetTolerance_mV;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.TargetMin:
+                    case DrasaTec.PDU_1.PsuParam.TargetMin_mV:
                         editor.Value = m_pduManager.GetPsu(psu).TargetMin_mV;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.TargetMax:
+                    case DrasaTec.PDU_1.PsuParam.TargetMax_mV:
                         editor.Value = m_pduManager.GetPsu(psu).TargetMax_mV;
                         break;
                     case DrasaTec.PDU_1.PsuParam.PwmMin:
@@ -1138,49 +1139,49 @@ namespace Gardezo.PDUTerminal
                     case DrasaTec.PDU_1.PsuParam.PwmMax:
                         editor.Value = m_pduManager.GetPsu(psu).PwmMax;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.VoltageSwUnder:
+                    case DrasaTec.PDU_1.PsuParam.VoltageSwUnder_mV:
                         editor.Value = m_pduManager.GetPsu(psu).VoltageSwUnder_mV;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.VoltageExcessive:
+                    case DrasaTec.PDU_1.PsuParam.VoltageExcessive_mV:
                         editor.Value = m_pduManager.GetPsu(psu).VoltageExcessive_mV;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.FanOnTemp:
+                    case DrasaTec.PDU_1.PsuParam.FanOnTemp_0p1deg:
                         editor.Value = m_pduManager.GetPsu(psu).FanOnTemp_0p1deg;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.FanOffTemp:
+                    case DrasaTec.PDU_1.PsuParam.FanOffTemp_0p1deg:
                         editor.Value = m_pduManager.GetPsu(psu).FanOffTemp_0p1deg;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.MaxTemp:
+                    case DrasaTec.PDU_1.PsuParam.MaxTemp_0p1deg:
                         editor.Value = m_pduManager.GetPsu(psu).MaxTemp_0p1deg;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.ShutdownTemp:
+                    case DrasaTec.PDU_1.PsuParam.ShutdownTemp_0p1deg:
                         editor.Value = m_pduManager.GetPsu(psu).ShutdownTemp_0p1deg;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.ShutdownCurrent:
+                    case DrasaTec.PDU_1.PsuParam.ShutdownCurrent_mA:
                         editor.Value = m_pduManager.GetPsu(psu).ShutdownCurrent_mA;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.AlarmOnDelay:
+                    case DrasaTec.PDU_1.PsuParam.AlarmOnDelay_ms:
                         editor.Value = m_pduManager.GetPsu(psu).AlarmOnDelay_ms;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.AlarmOffDelay:
+                    case DrasaTec.PDU_1.PsuParam.AlarmOffDelay_ms:
                         editor.Value = m_pduManager.GetPsu(psu).AlarmOffDelay_ms;
                         break;
                     case DrasaTec.PDU_1.PsuParam.OvercurrentRetries:
                         editor.Value = m_pduManager.GetPsu(psu).OvercurrentRetries;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.OvercurrentTimeout:
+                    case DrasaTec.PDU_1.PsuParam.OvercurrentTimeout_s:
                         editor.Value = m_pduManager.GetPsu(psu).OvercurrentTimeout_s;
                         break;
                     case DrasaTec.PDU_1.PsuParam.OverVoltageRetries:
                         editor.Value = m_pduManager.GetPsu(psu).OverVoltageRetries;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.OverVoltageTimeout:
+                    case DrasaTec.PDU_1.PsuParam.OverVoltageTimeout_s:
                         editor.Value = m_pduManager.GetPsu(psu).OverVoltageTimeout_s;
                         break;
                     case DrasaTec.PDU_1.PsuParam.UnderVoltageRetries:
                         editor.Value = m_pduManager.GetPsu(psu).UnderVoltageRetries;
                         break;
-                    case DrasaTec.PDU_1.PsuParam.UnderVoltageTimeout:
+                    case DrasaTec.PDU_1.PsuParam.UnderVoltageTimeout_s:
                         editor.Value = m_pduManager.GetPsu(psu).UnderVoltageTimeout_s;
                         break;
 
@@ -1190,14 +1191,14 @@ namespace Gardezo.PDUTerminal
 
         /// <summary>
         /// Reads one parameter of one port fresh from the device into the editor, under the same
-        /// "Ready" rule. Port.All is read through the enum's zero value, so a single port's setting
+        /// "Ready" rule. Port.AllPorts is read through the enum's zero value, so a single port's setting
         /// is shown.
         /// </summary>
         private void UpdateValue(DrasaTec.PDU_1.Port port, DrasaTec.PDU_1.PortParam param, Infragistics.Windows.Editors.XamNumericEditor editor)
         {
             if ((String)m_readyLbl.Content == "Ready")
             {
-                if (port == DrasaTec.PDU_1.Port.All)
+                if (port == DrasaTec.PDU_1.Port.AllPorts)
                 {
                     port = 0;
                 }
@@ -1218,11 +1219,11 @@ namespace Gardezo.PDUTerminal
                         editor.Value = m_pduManager.GetPort(port).ShutdownCurrent_mA;
                         break;
 
-                    case DrasaTec.PDU_1.PortParam.minLearnableCurrent_mA:
+                    case DrasaTec.PDU_1.PortParam.MinLearnableCurrent_mA:
                         editor.Value = m_pduManager.GetPort(port).MinLearnableCurrent_mA;
                         break;
 
-                    case DrasaTec.PDU_1.PortParam.maxLearnableCurrent_mA:
+                    case DrasaTec.PDU_1.PortParam.MaxLearnableCurrent_mA:
                         editor.Value = m_pduManager.GetPort(port).MaxLearnableCurrent_mA;
                         break;
                     case DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA:
@@ -1275,7 +1276,7 @@ namespace Gardezo.PDUTerminal
                     case DrasaTec.PDU_1.PortParam.UnderVoltageRetries:
                         editor.Value = m_pduManager.GetPort(port).UnderVoltageRetries;
                         break;
-                    case DrasaTec.PDU_1.PortParam.UnderVoltageTimeout:
+                    case DrasaTec.PDU_1.PortParam.UnderVoltageTimeout_s:
                         editor.Value = m_pduManager.GetPort(port).UnderVoltageTimeout_s;
                         break;
 
@@ -1294,16 +1295,16 @@ namespace Gardezo.PDUTerminal
                 m_pduManager.RefreshFromPDU(param);
                 switch (param)
                 {
-                    case DrasaTec.PDU_1.CommonParam.MajorFaultRetries:
+                    case DrasaTec.PDU_1.CommonParam.MajorFaultRetry_min:
                         editor.Value = m_pduManager.MajorFaultRetry_min;
                         break;
-                    case DrasaTec.PDU_1.CommonParam.PortCheckTimeout:
+                    case DrasaTec.PDU_1.CommonParam.PortCheckTimeout_ms:
                         editor.Value = m_pduManager.PortCheckTimeout_ms;
                         break;
-                    case DrasaTec.PDU_1.CommonParam.PortStartupDelay:
+                    case DrasaTec.PDU_1.CommonParam.PortStartupDelay_ms:
                         editor.Value = m_pduManager.PortStartupDelay_ms;
                         break;
-                    case DrasaTec.PDU_1.CommonParam.PsuCheckTimeout:
+                    case DrasaTec.PDU_1.CommonParam.PsuCheckTimeout_ms:
                         editor.Value = m_pduManager.PsuCheckTimeout_ms;
                         break;
                 }
@@ -1357,7 +1358,7 @@ namespace Gardezo.PDUTerminal
                 {
                     // Closed loop hands the duty to the device, so the manual duty editor is
                     // locked while it is on.
-                    m_pduManager.GetPsu(DrasaTec.PDU_1.Psu.PSU_1).PwmClosedLoop = checkBox1.IsChecked.Value;
+                    m_pduManager.GetPsu(DrasaTec.PDU_1.Psu.Psu1).PwmClosedLoop = checkBox1.IsChecked.Value;
                     xamNumericEditor2.IsEnabled = !(checkBox1.IsChecked.Value);
                 }
             }
@@ -1371,7 +1372,7 @@ namespace Gardezo.PDUTerminal
         {
             if (m_pduManager != null)
             {
-                m_pduManager.GetPsu(DrasaTec.PDU_1.Psu.PSU_2).PwmClosedLoop = checkBox2.IsChecked.Value;
+                m_pduManager.GetPsu(DrasaTec.PDU_1.Psu.Psu2).PwmClosedLoop = checkBox2.IsChecked.Value;
                 if (checkBox2.IsChecked == true)
                 {
                     xamNumericEditor1.IsEnabled = false;
@@ -1391,7 +1392,7 @@ namespace Gardezo.PDUTerminal
         {
             if (m_pduManager != null)
             {
-                m_pduManager.GetPsu(DrasaTec.PDU_1.Psu.PSU_1).PwmDuty = Convert.ToUInt16(xamNumericEditor2.Value);
+                m_pduManager.GetPsu(DrasaTec.PDU_1.Psu.Psu1).PwmDuty = Convert.ToUInt16(xamNumericEditor2.Value);
             }
         }
 
@@ -1399,7 +1400,7 @@ namespace Gardezo.PDUTerminal
         {
             if (m_pduManager != null)
             {
-                m_pduManager.GetPsu(DrasaTec.PDU_1.Psu.PSU_2).PwmDuty = Convert.ToUInt16(xamNumericEditor1.Value);
+                m_pduManager.GetPsu(DrasaTec.PDU_1.Psu.Psu2).PwmDuty = Convert.ToUInt16(xamNumericEditor1.Value);
             }
         }
 
@@ -1439,16 +1440,16 @@ namespace Gardezo.PDUTerminal
         {
             switch (psuParam)
             {
-                case DrasaTec.PDU_1.PsuParam.Target:
+                case DrasaTec.PDU_1.PsuParam.Target_mV:
                     m_pduManager.GetPsu(psu).Target_mV = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.TargetTolerance:
+                case DrasaTec.PDU_1.PsuParam.TargetTolerance_mV:
                     m_pduManager.GetPsu(psu).TargetTolerance_mV = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.TargetMin:
+                case DrasaTec.PDU_1.PsuParam.TargetMin_mV:
                     m_pduManager.GetPsu(psu).TargetMin_mV = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.TargetMax:
+                case DrasaTec.PDU_1.PsuParam.TargetMax_mV:
                     m_pduManager.GetPsu(psu).TargetMax_mV = paramValue;
                     break;
                 case DrasaTec.PDU_1.PsuParam.PwmMin:
@@ -1457,49 +1458,49 @@ namespace Gardezo.PDUTerminal
                 case DrasaTec.PDU_1.PsuParam.PwmMax:
                     m_pduManager.GetPsu(psu).PwmMax = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.VoltageSwUnder:
+                case DrasaTec.PDU_1.PsuParam.VoltageSwUnder_mV:
                     m_pduManager.GetPsu(psu).VoltageSwUnder_mV = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.VoltageExcessive:
+                case DrasaTec.PDU_1.PsuParam.VoltageExcessive_mV:
                     m_pduManager.GetPsu(psu).VoltageExcessive_mV = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.FanOnTemp:
+                case DrasaTec.PDU_1.PsuParam.FanOnTemp_0p1deg:
                     m_pduManager.GetPsu(psu).FanOnTemp_0p1deg = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.FanOffTemp:
+                case DrasaTec.PDU_1.PsuParam.FanOffTemp_0p1deg:
                     m_pduManager.GetPsu(psu).FanOffTemp_0p1deg = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.MaxTemp:
+                case DrasaTec.PDU_1.PsuParam.MaxTemp_0p1deg:
                     m_pduManager.GetPsu(psu).MaxTemp_0p1deg = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.ShutdownTemp:
+                case DrasaTec.PDU_1.PsuParam.ShutdownTemp_0p1deg:
                     m_pduManager.GetPsu(psu).ShutdownTemp_0p1deg = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.ShutdownCurrent:
+                case DrasaTec.PDU_1.PsuParam.ShutdownCurrent_mA:
                     m_pduManager.GetPsu(psu).ShutdownCurrent_mA = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.AlarmOnDelay:
+                case DrasaTec.PDU_1.PsuParam.AlarmOnDelay_ms:
                     m_pduManager.GetPsu(psu).AlarmOnDelay_ms = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.AlarmOffDelay:
+                case DrasaTec.PDU_1.PsuParam.AlarmOffDelay_ms:
                     m_pduManager.GetPsu(psu).AlarmOffDelay_ms = paramValue;
                     break;
                 case DrasaTec.PDU_1.PsuParam.OvercurrentRetries:
                     m_pduManager.GetPsu(psu).OvercurrentRetries = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.OvercurrentTimeout:
+                case DrasaTec.PDU_1.PsuParam.OvercurrentTimeout_s:
                     m_pduManager.GetPsu(psu).OvercurrentTimeout_s = paramValue;
                     break;
                 case DrasaTec.PDU_1.PsuParam.OverVoltageRetries:
                     m_pduManager.GetPsu(psu).OverVoltageRetries = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.OverVoltageTimeout:
+                case DrasaTec.PDU_1.PsuParam.OverVoltageTimeout_s:
                     m_pduManager.GetPsu(psu).OverVoltageTimeout_s = paramValue;
                     break;
                 case DrasaTec.PDU_1.PsuParam.UnderVoltageRetries:
                     m_pduManager.GetPsu(psu).UnderVoltageRetries = paramValue;
                     break;
-                case DrasaTec.PDU_1.PsuParam.UnderVoltageTimeout:
+                case DrasaTec.PDU_1.PsuParam.UnderVoltageTimeout_s:
                     m_pduManager.GetPsu(psu).UnderVoltageTimeout_s = paramValue;
                     break;
 
@@ -1508,7 +1509,7 @@ namespace Gardezo.PDUTerminal
 
         /// <summary>
         /// Routes a port parameter to the matching property of that port's object; parameters
-        /// missing from the switch are ignored. Callers send Port.All to SetAllPortsParameter
+        /// missing from the switch are ignored. Callers send Port.AllPorts to SetAllPortsParameter
         /// first.
         /// </summary>
         private void SetParam(DrasaTec.PDU_1.Port port, DrasaTec.PDU_1.PortParam portParam, ushort paramValue)
@@ -1524,10 +1525,10 @@ namespace Gardezo.PDUTerminal
                 case DrasaTec.PDU_1.PortParam.ShutdownCurrent_mA:
                     m_pduManager.GetPort(port).ShutdownCurrent_mA = paramValue;
                     break;
-                case DrasaTec.PDU_1.PortParam.minLearnableCurrent_mA:
+                case DrasaTec.PDU_1.PortParam.MinLearnableCurrent_mA:
                     m_pduManager.GetPort(port).MinLearnableCurrent_mA = paramValue;
                     break;
-                case DrasaTec.PDU_1.PortParam.maxLearnableCurrent_mA:
+                case DrasaTec.PDU_1.PortParam.MaxLearnableCurrent_mA:
                     m_pduManager.GetPort(port).MaxLearnableCurrent_mA = paramValue;
                     break;
                 case DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA:
@@ -1572,7 +1573,7 @@ namespace Gardezo.PDUTerminal
                 case DrasaTec.PDU_1.PortParam.UnderVoltageRetries:
                     m_pduManager.GetPort(port).UnderVoltageRetries = paramValue;
                     break;
-                case DrasaTec.PDU_1.PortParam.UnderVoltageTimeout:
+                case DrasaTec.PDU_1.PortParam.UnderVoltageTimeout_s:
                     m_pduManager.GetPort(port).UnderVoltageTimeout_s = paramValue;
                     break;
 
@@ -1586,16 +1587,16 @@ namespace Gardezo.PDUTerminal
         {
             switch (commonParam)
             {
-                case DrasaTec.PDU_1.CommonParam.MajorFaultRetries:
+                case DrasaTec.PDU_1.CommonParam.MajorFaultRetry_min:
                     m_pduManager.MajorFaultRetry_min = paramValue;
                     break;
-                case DrasaTec.PDU_1.CommonParam.PortCheckTimeout:
+                case DrasaTec.PDU_1.CommonParam.PortCheckTimeout_ms:
                     m_pduManager.PortCheckTimeout_ms = paramValue;
                     break;
-                case DrasaTec.PDU_1.CommonParam.PortStartupDelay:
+                case DrasaTec.PDU_1.CommonParam.PortStartupDelay_ms:
                     m_pduManager.PortStartupDelay_ms = paramValue;
                     break;
-                case DrasaTec.PDU_1.CommonParam.PsuCheckTimeout:
+                case DrasaTec.PDU_1.CommonParam.PsuCheckTimeout_ms:
                     m_pduManager.PsuCheckTimeout_ms = paramValue;
                     break;
 
@@ -1609,7 +1610,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void SetAndWriteParameter(DrasaTec.PDU_1.Port port, DrasaTec.PDU_1.PortParam param, ushort value)
         {
-            if (port == DrasaTec.PDU_1.Port.All)
+            if (port == DrasaTec.PDU_1.Port.AllPorts)
             {
                 m_pduManager.SetAllPortsParameter(param, value);
             }
@@ -1626,7 +1627,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void SetAndWriteParameter(DrasaTec.PDU_1.Psu psu, DrasaTec.PDU_1.PsuParam param, ushort value)
         {
-            if (psu == DrasaTec.PDU_1.Psu.PSUI)
+            if (psu == DrasaTec.PDU_1.Psu.AllPsus)
             {
                 m_pduManager.SetAllPsusParameter(param, value);
             }
@@ -1648,7 +1649,7 @@ namespace Gardezo.PDUTerminal
 
         /// <summary>
         /// Compares against the values held by the manager's port objects, which are the last ones
-        /// read or written, not a fresh read from the device. For Port.All it returns true when any
+        /// read or written, not a fresh read from the device. For Port.AllPorts it returns true when any
         /// single port differs. With ports holding 500, 500, 500, 500, 500, 450 and a new value of
         /// 500, the result is true because the last port differs. Parameters other than the three
         /// in the switch always give false, so an editor bound to one of them would never write.
@@ -1658,11 +1659,11 @@ namespace Gardezo.PDUTerminal
             switch (param)
             {
                 case DrasaTec.PDU_1.PortParam.TargetCurrent_mA:
-                    if (port == DrasaTec.PDU_1.Port.All)
+                    if (port == DrasaTec.PDU_1.Port.AllPorts)
                     {
                         foreach (DrasaTec.PDU_1.Port p in Enum.GetValues(typeof(DrasaTec.PDU_1.Port)))
                         {
-                            if (p == DrasaTec.PDU_1.Port.All)
+                            if (p == DrasaTec.PDU_1.Port.AllPorts)
                                 continue;
 
                             if (m_pduManager.GetPort(p).TargetCurrent_mA != newValue)
@@ -1681,11 +1682,11 @@ namespace Gardezo.PDUTerminal
                         return false;
                     }
                 case DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA:
-                    if (port == DrasaTec.PDU_1.Port.All)
+                    if (port == DrasaTec.PDU_1.Port.AllPorts)
                     {
                         foreach (DrasaTec.PDU_1.Port p in Enum.GetValues(typeof(DrasaTec.PDU_1.Port)))
                         {
-                            if (p == DrasaTec.PDU_1.Port.All)
+                            if (p == DrasaTec.PDU_1.Port.AllPorts)
                                 continue;
 
                             if (m_pduManager.GetPort(p).CustMinLearnCurrent_mA != newValue)
@@ -1704,11 +1705,11 @@ namespace Gardezo.PDUTerminal
                         return false;
                     }
                 case DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA:
-                    if (port == DrasaTec.PDU_1.Port.All)
+                    if (port == DrasaTec.PDU_1.Port.AllPorts)
                     {
                         foreach (DrasaTec.PDU_1.Port p in Enum.GetValues(typeof(DrasaTec.PDU_1.Port)))
                         {
-                            if (p == DrasaTec.PDU_1.Port.All)
+                            if (p == DrasaTec.PDU_1.Port.AllPorts)
                                 continue;
 
                             if (m_pduManager.GetPort(p).CustMaxLearnCurrent_mA != newValue)
@@ -1738,7 +1739,7 @@ namespace Gardezo.PDUTerminal
         {
             switch (param)
             {
-                case DrasaTec.PDU_1.CommonParam.MajorFaultRetries:
+                case DrasaTec.PDU_1.CommonParam.MajorFaultRetry_min:
                     if (m_pduManager.MajorFaultRetry_min != newValue)
                     {
                         return true;
@@ -1751,7 +1752,7 @@ namespace Gardezo.PDUTerminal
 
         /// <summary>
         /// A border of 2 marks an editor whose value differs from the value held for its port, or
-        /// from any port for Port.All; 0 means they match.
+        /// from any port for Port.AllPorts; 0 means they match.
         /// </summary>
         private void UpdateChangedIndicator(ushort value, DrasaTec.PDU_1.Port port, DrasaTec.PDU_1.PortParam param, Infragistics.Windows.Editors.XamNumericEditor editor)
         {
@@ -1786,7 +1787,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor3_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.All;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.AllPorts;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.TargetCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -1806,12 +1807,12 @@ namespace Gardezo.PDUTerminal
                         SetAndWriteParameter(port, param, value);
                         UpdateValue(port, param, editor);
 
-                        UpdateValue(DrasaTec.PDU_1.Port.port1, param, xamNumericEditor4);
-                        UpdateValue(DrasaTec.PDU_1.Port.port2, param, xamNumericEditor5);
-                        UpdateValue(DrasaTec.PDU_1.Port.port3, param, xamNumericEditor6);
-                        UpdateValue(DrasaTec.PDU_1.Port.port4, param, xamNumericEditor7);
-                        UpdateValue(DrasaTec.PDU_1.Port.port5, param, xamNumericEditor8);
-                        UpdateValue(DrasaTec.PDU_1.Port.port6, param, xamNumericEditor9);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port1, param, xamNumericEditor4);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port2, param, xamNumericEditor5);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port3, param, xamNumericEditor6);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port4, param, xamNumericEditor7);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port5, param, xamNumericEditor8);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port6, param, xamNumericEditor9);
 
                         // The border is cleared after the read-back because every port now holds
                         // the written value.
@@ -1830,7 +1831,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.All,
+                 DrasaTec.PDU_1.Port.AllPorts,
                  DrasaTec.PDU_1.PortParam.TargetCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
 
@@ -1842,7 +1843,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor4_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port1;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port1;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.TargetCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -1861,7 +1862,7 @@ namespace Gardezo.PDUTerminal
                         // is enough to give it the thick border.
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor3.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor3);
                     }
@@ -1876,7 +1877,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port1,
+                 DrasaTec.PDU_1.Port.Port1,
                  DrasaTec.PDU_1.PortParam.TargetCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
 
@@ -1887,7 +1888,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor5_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port2;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port2;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.TargetCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -1904,7 +1905,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor3.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor3);
                     }
@@ -1919,7 +1920,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port2,
+                 DrasaTec.PDU_1.Port.Port2,
                  DrasaTec.PDU_1.PortParam.TargetCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
 
@@ -1930,7 +1931,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor6_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port3;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port3;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.TargetCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -1947,7 +1948,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor3.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor3);
                     }
@@ -1962,7 +1963,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port3,
+                 DrasaTec.PDU_1.Port.Port3,
                  DrasaTec.PDU_1.PortParam.TargetCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
 
@@ -1973,7 +1974,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor7_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port4;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port4;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.TargetCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -1990,7 +1991,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor3.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor3);
                     }
@@ -2005,7 +2006,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port4,
+                 DrasaTec.PDU_1.Port.Port4,
                  DrasaTec.PDU_1.PortParam.TargetCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
 
@@ -2016,7 +2017,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor8_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port5;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port5;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.TargetCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2033,7 +2034,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor3.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor3);
                     }
@@ -2048,7 +2049,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port5,
+                 DrasaTec.PDU_1.Port.Port5,
                  DrasaTec.PDU_1.PortParam.TargetCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
 
@@ -2059,7 +2060,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor9_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port6;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port6;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.TargetCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2076,7 +2077,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor3.Value),
-                            DrasaTec.PDU_1.Port.All,
+                            DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor3);
                     }
@@ -2091,7 +2092,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port6,
+                 DrasaTec.PDU_1.Port.Port6,
                  DrasaTec.PDU_1.PortParam.TargetCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2102,7 +2103,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor10_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.All;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.AllPorts;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2116,12 +2117,12 @@ namespace Gardezo.PDUTerminal
                         SetAndWriteParameter(port, param, value);
                         UpdateValue(port, param, editor);
 
-                        UpdateValue(DrasaTec.PDU_1.Port.port1, param, xamNumericEditor11);
-                        UpdateValue(DrasaTec.PDU_1.Port.port2, param, xamNumericEditor12);
-                        UpdateValue(DrasaTec.PDU_1.Port.port3, param, xamNumericEditor13);
-                        UpdateValue(DrasaTec.PDU_1.Port.port4, param, xamNumericEditor14);
-                        UpdateValue(DrasaTec.PDU_1.Port.port5, param, xamNumericEditor15);
-                        UpdateValue(DrasaTec.PDU_1.Port.port6, param, xamNumericEditor16);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port1, param, xamNumericEditor11);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port2, param, xamNumericEditor12);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port3, param, xamNumericEditor13);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port4, param, xamNumericEditor14);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port5, param, xamNumericEditor15);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port6, param, xamNumericEditor16);
                         editor.BorderThickness = new System.Windows.Thickness(0);
 
                     }
@@ -2136,7 +2137,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.All,
+                 DrasaTec.PDU_1.Port.AllPorts,
                  DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2147,7 +2148,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor11_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port1;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port1;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2164,7 +2165,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor10.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor10);
 
@@ -2177,7 +2178,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port1,
+                 DrasaTec.PDU_1.Port.Port1,
                  DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2187,7 +2188,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor12_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port2;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port2;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2204,7 +2205,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor10.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor10);
 
@@ -2217,7 +2218,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port2,
+                 DrasaTec.PDU_1.Port.Port2,
                  DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2227,7 +2228,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor13_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port3;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port3;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2244,7 +2245,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor10.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor10);
 
@@ -2257,7 +2258,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port3,
+                 DrasaTec.PDU_1.Port.Port3,
                  DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2267,7 +2268,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor14_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port4;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port4;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2284,7 +2285,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor10.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor10);
 
@@ -2297,7 +2298,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port4,
+                 DrasaTec.PDU_1.Port.Port4,
                  DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2307,7 +2308,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor15_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port5;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port5;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2324,7 +2325,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor10.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor10);
 
@@ -2337,7 +2338,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port5,
+                 DrasaTec.PDU_1.Port.Port5,
                  DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2347,7 +2348,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor16_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port6;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port6;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2364,7 +2365,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor10.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor10);
 
@@ -2377,7 +2378,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port6,
+                 DrasaTec.PDU_1.Port.Port6,
                  DrasaTec.PDU_1.PortParam.CustMinLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2388,7 +2389,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor17_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.All;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.AllPorts;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2402,12 +2403,12 @@ namespace Gardezo.PDUTerminal
                         SetAndWriteParameter(port, param, value);
                         UpdateValue(port, param, editor);
 
-                        UpdateValue(DrasaTec.PDU_1.Port.port1, param, xamNumericEditor18);
-                        UpdateValue(DrasaTec.PDU_1.Port.port2, param, xamNumericEditor19);
-                        UpdateValue(DrasaTec.PDU_1.Port.port3, param, xamNumericEditor20);
-                        UpdateValue(DrasaTec.PDU_1.Port.port4, param, xamNumericEditor21);
-                        UpdateValue(DrasaTec.PDU_1.Port.port5, param, xamNumericEditor22);
-                        UpdateValue(DrasaTec.PDU_1.Port.port6, param, xamNumericEditor23);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port1, param, xamNumericEditor18);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port2, param, xamNumericEditor19);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port3, param, xamNumericEditor20);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port4, param, xamNumericEditor21);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port5, param, xamNumericEditor22);
+                        UpdateValue(DrasaTec.PDU_1.Port.Port6, param, xamNumericEditor23);
                         editor.BorderThickness = new System.Windows.Thickness(0);
 
                     }
@@ -2422,7 +2423,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.All,
+                 DrasaTec.PDU_1.Port.AllPorts,
                  DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2433,7 +2434,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor18_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port1;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port1;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2450,7 +2451,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor17.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor17);
                     }
@@ -2462,7 +2463,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port1,
+                 DrasaTec.PDU_1.Port.Port1,
                  DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2472,7 +2473,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor19_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port2;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port2;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2489,7 +2490,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor17.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor17);
                     }
@@ -2501,7 +2502,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port2,
+                 DrasaTec.PDU_1.Port.Port2,
                  DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2511,7 +2512,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor20_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port3;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port3;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2528,7 +2529,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor17.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor17);
                     }
@@ -2540,7 +2541,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port3,
+                 DrasaTec.PDU_1.Port.Port3,
                  DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2550,7 +2551,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor21_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port4;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port4;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2567,7 +2568,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor17.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor17);
                     }
@@ -2579,7 +2580,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port4,
+                 DrasaTec.PDU_1.Port.Port4,
                  DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2589,7 +2590,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor22_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port5;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port5;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2606,7 +2607,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor17.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor17);
                     }
@@ -2618,7 +2619,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port5,
+                 DrasaTec.PDU_1.Port.Port5,
                  DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2628,7 +2629,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor23_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.port6;
+            DrasaTec.PDU_1.Port port = DrasaTec.PDU_1.Port.Port6;
             DrasaTec.PDU_1.PortParam param = DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
@@ -2645,7 +2646,7 @@ namespace Gardezo.PDUTerminal
 
                         UpdateChangedIndicator(
                                 Convert.ToUInt16(xamNumericEditor17.Value),
-                                DrasaTec.PDU_1.Port.All,
+                                DrasaTec.PDU_1.Port.AllPorts,
                                param,
                                 xamNumericEditor17);
                     }
@@ -2657,7 +2658,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.Port.port6,
+                 DrasaTec.PDU_1.Port.Port6,
                  DrasaTec.PDU_1.PortParam.CustMaxLearnCurrent_mA,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
@@ -2668,7 +2669,7 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void xamNumericEditor24_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            DrasaTec.PDU_1.CommonParam param = DrasaTec.PDU_1.CommonParam.MajorFaultRetries;
+            DrasaTec.PDU_1.CommonParam param = DrasaTec.PDU_1.CommonParam.MajorFaultRetry_min;
             Infragistics.Windows.Editors.XamNumericEditor editor = (Infragistics.Windows.Editors.XamNumericEditor)e.Source;
             ushort value = Convert.ToUInt16(editor.Value);
 
@@ -2694,7 +2695,7 @@ namespace Gardezo.PDUTerminal
         {
             UpdateChangedIndicator(
                 Convert.ToUInt16(((Infragistics.Windows.Editors.XamNumericEditor)e.Source).Value),
-                 DrasaTec.PDU_1.CommonParam.MajorFaultRetries,
+                 DrasaTec.PDU_1.CommonParam.MajorFaultRetry_min,
                   (Infragistics.Windows.Editors.XamNumericEditor)e.Source);
         }
 
@@ -2706,14 +2707,14 @@ namespace Gardezo.PDUTerminal
         /// </summary>
         private void btn_Mode_Click(object sender, RoutedEventArgs e)
         {
-            if (m_pduManager.OperatingMode == DrasaTec.PDU_1.Modes.FixedCurrent)
+            if (m_pduManager.OperatingMode == DrasaTec.PDU_1.Modes.Fixed)
             {
-                m_pduManager.OperatingMode = DrasaTec.PDU_1.Modes.LearningCurrent;
+                m_pduManager.OperatingMode = DrasaTec.PDU_1.Modes.Learning;
                 btn_Mode.Content = "MODE:= Learning";
             }
             else
             {
-                m_pduManager.OperatingMode = DrasaTec.PDU_1.Modes.FixedCurrent;
+                m_pduManager.OperatingMode = DrasaTec.PDU_1.Modes.Fixed;
                 btn_Mode.Content = "MODE:= Fixed";
             }
         }

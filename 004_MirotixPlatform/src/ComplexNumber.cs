@@ -152,8 +152,7 @@ namespace Mirotix.Platform
     public byte[] Serialize(Queue<Serializer.Precision> precisions)
 		{
       List<byte> bytes = new List<byte>();
-      // The single-precision Serialize overload dequeues one precision per part, so the queue
-      // needs two floating point entries: Real first, then Imag.
+      // Real first, then Imag; a single precision left in the queue serves both parts.
       bytes.AddRange(Serializer.Serialize(Real, precisions));
       bytes.AddRange(Serializer.Serialize(Imag, precisions));
 			return (bytes.ToArray());

@@ -79,13 +79,9 @@ namespace Mirotix.Platform
             return obj is RangeF && ((RangeF)obj).Start == Start && ((RangeF)obj).End == End;
         }
 
-        /// <summary>
-        /// Equals compares values while this keeps reference hashing, so equal ranges may hash
-        /// differently in dictionaries.
-        /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Start.GetHashCode() ^ (End.GetHashCode() * 31);
         }
 
         /// <summary>

@@ -64,7 +64,7 @@ namespace Mirotix.Platform
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Start.GetHashCode() ^ (End.GetHashCode() * 31);
         }
 
         public override string ToString()

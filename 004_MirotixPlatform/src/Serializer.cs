@@ -125,8 +125,7 @@ namespace Mirotix.Platform
     /// <returns>A byte array representing the serialised item and precision</returns>
     public static byte[] Serialize(object item, Precision precision)
     {
-      // A single precision is consumed by the first floating point value only; later floats in the
-      // same item find the queue empty and Dequeue throws.
+      // The single precision stays in the queue and serves every floating point value of the item.
       return Serialize(item, new Queue<Precision>(new Precision[] { precision }));
     }
 
@@ -169,9 +168,9 @@ namespace Mirotix.Platform
       // we handle floating point values with different precisions
       if (item is float || item is double)
       {
-        // Each floating point value takes the next precision from the queue, so the queue must
-        // list one entry per float in serialisation order, matched on deserialisation.
-        Precision p = precisions.Dequeue();
+        // Each floating point value takes the next precision from the queue; the last one left
+        // serves all remaining floats, matched on deserialisation.
+        Precision p = precisions.Count == 1 ? precisions.Peek() : precisions.Dequeue();
 
         // check for the case where we specify float/double as is AsIs/Single/Double
         if (((p == Precision.AsIs) && (item is float)) || (p == Precision.Single))
@@ -311,7 +310,7 @@ namespace Mirotix.Platform
       // supported by BitConverter
       else if ((typeof(float) == t) || (typeof(double) == t))
       {
-        Precision p = precisions.Dequeue();
+        Precision p = precisions.Count == 1 ? precisions.Peek() : precisions.Dequeue();
 
         // check for the case where we specify float/double as is AsIs/Single/Double
         if (((p == Precision.AsIs) && (typeof(float) == t)) || (p == Precision.Single))

@@ -12,7 +12,7 @@ namespace Mirotix.Platform
     /// Values are cached on first successful read and never refreshed.
     /// </summary>
     private static string title = null;
-    private static string version = null;
+    private static string[] version = new string[2];
     private static string buildRevision = null;
     private static string company = null;
 
@@ -45,21 +45,23 @@ namespace Mirotix.Platform
     {
       try
       {
-        // Cached once, so the useBuildNumber of the first call decides every later result.
-        if (version == null)
+        // One cache for each value of useBuildNumber.
+        int i = useBuildNumber ? 1 : 0;
+        if (version[i] == null)
         {
           Version v = Assembly.GetEntryAssembly().GetName().Version;
-          version = string.Format("{0}.{1}", v.Major, v.Minor);
+          string text = string.Format("{0}.{1}", v.Major, v.Minor);
           if (useBuildNumber)
           {
-            version += string.Format(".{0}", v.Build);
+            text += string.Format(".{0}", v.Build);
             if (v.Revision > 0)
             {
-              version += string.Format(" Beta {0}", v.Revision);
+              text += string.Format(" Beta {0}", v.Revision);
             }
           }
+          version[i] = text;
         }
-        return (version);
+        return (version[i]);
       }
       catch (Exception) { return (""); }
     }

@@ -89,9 +89,7 @@ namespace Mirotix.Platform.Collections
             {
                 newStartingIndex = this.Count;
 
-                // This enumerates the original sequence a second time; a sequence that yields
-                // different items twice would make the notification disagree with the contents.
-                foreach (T item in collection)
+                foreach (T item in newItems)
                     base.Add(item);
             }
 

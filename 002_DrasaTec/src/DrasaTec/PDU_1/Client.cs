@@ -34,7 +34,7 @@ namespace DrasaTec.PDU_1
 		private int			_ResponseID;
 		private bool			_Closed;
 		private Exception _Exception;
-		Logger _Logger = new Logger(null);
+		Logger _Logger = new Logger(null, true);
 
         public Client(Logger logger) : this() {
             _Logger = logger;

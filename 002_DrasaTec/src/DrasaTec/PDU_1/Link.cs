@@ -577,7 +577,9 @@ namespace DrasaTec.PDU_1
 						else
 						{
 							LogReceivedInvalid(4);
-							// Search remaining buffer for the synch character
+							// Search remaining buffer for the synch character; when found, the
+							// header goes on from it, otherwise the search starts over.
+							_RxPos = 0;
 							for (int i = 1; i < 4; i++)
 							{ 
 								if (SYNCH == _RxBuffer[i])
@@ -591,8 +593,10 @@ namespace DrasaTec.PDU_1
 								}
 							}
 
-							_RxPos = 0;
-							_RxState = RxState.DetectSynch;
+							if (0 == _RxPos)
+							{
+								_RxState = RxState.DetectSynch;
+							}
 						}
 					} break;
 					case RxState.ReceiveData:

@@ -614,7 +614,7 @@ namespace DrasaTec.PDU_1
                 // A gap is logged when the step is not exactly one, with 65535 followed by 0
                 // counted as a normal step. The segment is still accepted; nothing is
                 // retransmitted.
-                if ((m_rxSegNumber > segNumber && (m_rxSegNumber != ushort.MaxValue || segNumber != 0)) || (segNumber - m_rxSegNumber != 1))
+                if ((ushort)(segNumber - m_rxSegNumber) != 1)
                     Log("Missing packet(s), m_rxSegNumber = {0}, segNumber = {1}", m_rxSegNumber, segNumber);
 
                 m_rxSegNumber = segNumber;

@@ -391,6 +391,89 @@ namespace Gardezo.PDUCore
 	}
 }
 
+namespace Gardezo.PDUCore
+{
+	/// <summary>
+	/// A PDU reached through one DrasaTec.PDU_1.Client: the calls its ports and supplies make.
+	/// </summary>
+	public class PDU
+	{
+		public delegate void DeviceDetectionHandler (object sender, System.Collections.Generic.List<string> devices);
+		public delegate void COMDetectionHandler (PDU sender, System.Collections.Generic.List<string> devices);
+		public delegate void OpenedHandler (object sender, string remoteVersion);
+		public delegate void ClosedHandler (object sender, string message, Exception e);
+		public delegate void ErrorHandler (PDU sender, string message, Exception e);
+		public delegate void ProgressHandler (object sender, double progress);
+
+		protected Client m_client = new Client ();
+
+		/// <summary>
+		/// Polls the PDU for its readiness and alarms.
+		/// </summary>
+		public PDUInfo Info {
+			get { return new PDUInfo (m_client.Poll ()); }
+		}
+
+		/// <summary>
+		/// All ADC channels, indexed by ADCValues.
+		/// </summary>
+		public short[] GetADCValues ()
+		{
+			return m_client.GetADCData ();
+		}
+
+		public ushort GetPortParamater (Port port, PortParam param)
+		{
+			return m_client.GetPortParameter (port, param);
+		}
+
+		public void SetPortParamater (Port port, PortParam param, ushort value)
+		{
+			m_client.SetPortParameter (port, param, value);
+		}
+
+		public PortStates GetPortState (Port port)
+		{
+			return m_client.GetPortState (port);
+		}
+
+		public ushort GetPsuParamater (Psu psu, PsuParam param)
+		{
+			return m_client.GetPsuParameter (psu, param);
+		}
+
+		public void SetPsuParamater (Psu psu, PsuParam param, ushort value)
+		{
+			m_client.SetPsuParameter (psu, param, value);
+		}
+
+		public PsuStates GetPsuState (Psu psu)
+		{
+			return m_client.GetPsuState (psu);
+		}
+
+		public bool GetPwmClosedLoop (Psu psu)
+		{
+			return m_client.GetPwmClosedLoop (psu);
+		}
+
+		public void SetPwmClosedLoop (Psu psu, bool closed)
+		{
+			m_client.SetPwmClosedLoop (psu, closed);
+		}
+
+		public ushort GetPwmDuty (Psu psu)
+		{
+			return m_client.GetPwmDuty (psu);
+		}
+
+		public void SetPwmDuty (Psu psu, ushort pwmDuty)
+		{
+			m_client.SetPwmDuty (psu, pwmDuty);
+		}
+	}
+}
+
 namespace DrasaTec.PDU_1
 {
     /// <summary>

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Gardezo.PDUTerminal
+{
+    public partial class App : Application
+    {
+    }
+}
