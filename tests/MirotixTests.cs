@@ -213,11 +213,19 @@ namespace Tests
         [Fact]
         public void SoftwareInfo_VersionKeepsOneFormPerFlag()
         {
-            string minor = SoftwareInfo.GetVersion(false);
-            string build = SoftwareInfo.GetVersion(true);
-            Assert.NotEqual("", minor);
-            Assert.StartsWith(minor + ".", build);
-            Assert.Equal(minor, SoftwareInfo.GetVersion(false));
+            // The version is the entry assembly's, so it is read in the example program (1.2.3).
+            var start = new System.Diagnostics.ProcessStartInfo("mono", "MirotixExample.exe")
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            using (var example = System.Diagnostics.Process.Start(start))
+            {
+                string output = example.StandardOutput.ReadToEnd();
+                example.WaitForExit();
+                Assert.Contains("Version 1.2, with build 1.2.3", output);
+            }
         }
 
         public class Setting

@@ -12,6 +12,7 @@ namespace MirotixExample
         public static void Main()
         {
             var logger = new Logger(null, true);
+            Console.WriteLine("Version {0}, with build {1}", SoftwareInfo.GetVersion(false), SoftwareInfo.GetVersion(true));
             logger.Log("Running on Mono: {0}", SystemUtilities.IsMono());
 
             var z = new ComplexNumber(1, 2) / new ComplexNumber(3, 4);
