@@ -218,6 +218,12 @@ namespace FTD2XX_NET
             if (m_device == null)
                 return FT_STATUS.FT_DEVICE_NOT_OPENED;
             m_rxEvent = eventhandle;
+            // Bytes that arrived before the handle was given still signal it.
+            lock (m_rx)
+            {
+                if (m_rx.Count > 0)
+                    eventhandle.Set();
+            }
             return FT_STATUS.FT_OK;
         }
 
