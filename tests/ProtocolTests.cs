@@ -182,6 +182,20 @@ namespace Tests
             Assert.Equal("2;PDU;1;1.0.0.0", new VersionInfo("2;PDU;1;1.0.0.0").ToString());
         }
 
+        [Fact]
+        public void PdpStream_WrapOf65535To0IsNoGap()
+        {
+            var text = new System.IO.MemoryStream();
+            var stream = new PDPStream(new ConnectionParameters("Stream=pdp"), new Mirotix.Platform.Logger(new System.IO.StreamWriter(text), true));
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            typeof(PDPStream).GetField("m_rxSegNumber", flags).SetValue(stream, (ushort)65535);
+            var next = typeof(PDPStream).GetMethod("NextSegNumber", flags);
+            Assert.True((bool)next.Invoke(stream, new object[] { (ushort)0 }));
+            Assert.DoesNotContain("Missing", System.Text.Encoding.UTF8.GetString(text.ToArray()));
+            Assert.True((bool)next.Invoke(stream, new object[] { (ushort)2 }));
+            Assert.Contains("Missing packet(s)", System.Text.Encoding.UTF8.GetString(text.ToArray()));
+        }
+
         /// <summary>
         /// An in-memory cable end that can put a stray SYNCH byte before every frame it sends.
         /// </summary>
