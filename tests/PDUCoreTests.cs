@@ -35,6 +35,9 @@ namespace Tests
             manager.DeviceScan();
             Assert.Equal(new[] { serial, far }, usb.Take());
             Assert.NotNull(com);
+            manager.DeviceScan();
+            Assert.True(usb.TryTake(out List<string> again, 5000));
+            Assert.Equal(new[] { serial, far }, again);
 
             Environment.SetEnvironmentVariable("FTD2XX_DEVICES", "LATE0001=" + StandIns.NextPort() + ":1");
             Assert.True(usb.TryTake(out List<string> later, 5000));

@@ -40,12 +40,16 @@ namespace Gardezo.PDUCore
         private ushort m_psuCheckTimeout_ms;
 
         /// <summary>
-        /// Reports the USB serials and serial port names now, then again whenever either list
-        /// changes, from the scan timer's thread.
+        /// Reports the USB serials and serial port names at every call, then again whenever either
+        /// list changes, from the scan timer's thread.
         /// </summary>
         public void DeviceScan()
         {
-            Scan(null);
+            lock (m_scanLock)
+            {
+                m_usbDevices = m_comDevices = null;
+                Scan(null);
+            }
             if (m_scanTimer == null)
                 m_scanTimer = new Timer(Scan, null, SCAN_INTERVAL_MS, SCAN_INTERVAL_MS);
         }
