@@ -106,7 +106,14 @@ namespace Tests
             var near = new FTUSB();
             var other = new FTUSB();
             var arrived = new AutoResetEvent(false);
+            Exception drainError = null;
             other.DataReceived += (s, e) => arrived.Set();
+            near.DataReceived += (s, e) =>
+            {
+                // Drains the receive queue, as a handler should.
+                try { uint n = 0; near.GetRxBytesAvailable(ref n); }
+                catch (Exception ex) { drainError = ex; }
+            };
             near.OpenBySerialNumber(serial);
             other.OpenBySerialNumber(far);
             near.SetBaudRate(115200);
@@ -126,6 +133,7 @@ namespace Tests
             near.Close();
             other.Close();
             Assert.False(near.IsOpen());
+            Assert.Null(drainError);
             Assert.Throws<FTDIException>(() => new FTUSB().OpenBySerialNumber("ABSENT"));
         }
 

@@ -237,9 +237,10 @@ namespace Gardezo.FTDISharp
 				// everything GetRxBytesAvailable reports.
 				m_resetEvent.WaitOne();
 
-				// Also raised once for the wake that Close triggers, after the device is already
-				// closed.
-				OnDataReceived( EventArgs.Empty );
+				// The wake that Close triggers comes after the device is closed, so it raises
+				// nothing.
+				if ( !m_stop )
+					OnDataReceived( EventArgs.Empty );
 			}
 		}
 
