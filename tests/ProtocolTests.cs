@@ -30,6 +30,18 @@ namespace Tests
             Assert.True(client.IsOpen());
             Assert.True(client.Poll().Ready);
             client.Close();
+
+            // A core opened again after its close waits for the new version info.
+            cs = "Stream=pdp;Host=127.0.0.1;Port=" + StandIns.NextPort();
+            var core = new Core(new Link(new PDPStream(new ConnectionParameters(cs), null), null));
+            for (int i = 0; i < 2; i++)
+            {
+                var closed = new ManualResetEvent(false);
+                StandIns.StartPdu(cs).Closed += (s, e) => closed.Set();
+                Assert.Equal("PDU", core.Open().ProtocolName);
+                core.Close();
+                Assert.True(closed.WaitOne(5000));
+            }
         }
 
         [Fact]

@@ -88,6 +88,9 @@ namespace DrasaTec.PDU_1
         {
             m_state = State.VERSION_INFO_WAIT;
             m_versionInfo = null;
+            // Drops the signal that an earlier close left, so the wait below is for this version
+            // info.
+            m_openResetEvent.Reset();
 
             m_link.Open();
             if (m_link.IsOpen())

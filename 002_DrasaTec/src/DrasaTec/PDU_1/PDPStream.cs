@@ -228,25 +228,30 @@ namespace DrasaTec.PDU_1
         /// </summary>
         private void CloseConnection()
         {
-            if (m_protocolState != ProtocolState.CLOSED)
+            // The check and the change of state are one step under the lock, so a timer and the
+            // receive callback that close at once raise OnClosed only once.
+            lock (m_lock)
             {
-                m_synRetransmissionTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                m_pingRetransmissionTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                if (m_protocolState != ProtocolState.CLOSED)
+                {
+                    m_synRetransmissionTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    m_pingRetransmissionTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
-                m_protocolState = ProtocolState.CLOSED;
-				Log("State = {0}", m_protocolState);
+                    m_protocolState = ProtocolState.CLOSED;
+					Log("State = {0}", m_protocolState);
 
-				try
-				{
-					m_udpClient.Close();
+					try
+					{
+						m_udpClient.Close();
+					}
+					catch
+					{
+					}
+
+					m_openCloseResetEvent.Set();
+					OnClosed(EventArgs.Empty);
 				}
-				catch
-				{
-				}
-
-				m_openCloseResetEvent.Set();
-				OnClosed(EventArgs.Empty);
-			}
+            }
 		}
 
         public override int Read(byte[] buffer, int offset, int count)
@@ -367,6 +372,9 @@ namespace DrasaTec.PDU_1
 				catch (Exception exc)
 				{
 					Log("ReceiveCallback {0} Exception: {1}", rxNumber, exc);
+                    // An Open or Accept still waiting rethrows the error.
+                    if (m_protocolState == ProtocolState.SYN_SENT || m_protocolState == ProtocolState.LISTEN)
+                        m_exception = exc;
                     CloseConnection();
 
 					return;
@@ -387,6 +395,8 @@ namespace DrasaTec.PDU_1
 				catch (Exception exc)
 				{
 					Log("ReceiveCallback {0} Exception: {1}", rxNumber, exc);
+                    if (m_protocolState == ProtocolState.SYN_SENT || m_protocolState == ProtocolState.LISTEN)
+                        m_exception = exc;
                     CloseConnection();
 				}
 			}

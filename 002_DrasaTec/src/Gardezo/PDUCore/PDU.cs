@@ -500,9 +500,6 @@ namespace DrasaTec.PDU_1
 			// that the port closed.
 			m_serialPort.ReadTimeout = 300;
 			m_serialPort.ErrorReceived += new System.IO.Ports.SerialErrorReceivedEventHandler (SerialPort_ErrorReceived);
-
-			m_readThread = new System.Threading.Thread (new System.Threading.ThreadStart (Poll));
-			m_readThread.Name = "MonoSerialStreamThread";
 		}
 
 		/// <summary>
@@ -517,7 +514,9 @@ namespace DrasaTec.PDU_1
 		{
 			m_serialPort.Open ();
 			// The read thread is started only after the port opens; Poll exits immediately if
-			// IsOpen is false. A Thread object can be started once, so calling Open twice throws.
+			// IsOpen is false. A Thread object can be started once, so each Open makes its own.
+			m_readThread = new System.Threading.Thread (new System.Threading.ThreadStart (Poll));
+			m_readThread.Name = "MonoSerialStreamThread";
 			m_readThread.Start ();
 		}
 
