@@ -47,6 +47,36 @@ namespace Tests
             Assert.Equal(2, seen[0].NewStartingIndex);
             Assert.Equal(NotifyCollectionChangedAction.Remove, seen[1].Action);
             Assert.Equal(NotifyCollectionChangedAction.Move, seen[2].Action);
+
+            IList<int> list = c;
+            list.Add(5);
+            list[0] = 7;
+            list.RemoveAt(3);
+            Assert.Equal(new[] { 7, 4, 2 }, c.ToArray());
+            Assert.Equal(new[] { NotifyCollectionChangedAction.Add, NotifyCollectionChangedAction.Replace, NotifyCollectionChangedAction.Remove },
+                seen.Skip(3).Select(e => e.Action).ToArray());
+        }
+
+        [Fact]
+        public void ObservableCollection_ReportsTheItemThatWasRemovedOrMoved()
+        {
+            var c = new ObservableCollection<string>(new[] { "a", "b", "c" });
+            var reported = new List<object>();
+            c.CollectionChanged += (s, e) => { if (e.OldItems != null) reported.Add(e.OldItems[0]); };
+            foreach (Action edit in new Action[] { () => c.RemoveAt(0), () => c.Move(0, 2) })
+            {
+                var editor = new Thread(() => edit());
+                lock (c.SyncRoot)
+                {
+                    // The edit waits for the lock while another item is put in front.
+                    editor.Start();
+                    Thread.Sleep(200);
+                    c.Insert(0, "new" + reported.Count);
+                }
+                editor.Join();
+            }
+            Assert.Equal(new object[] { "new0", "new1" }, reported);
+            Assert.Equal(new[] { "a", "b", "new1", "c" }, c.ToArray());
         }
 
         [Fact]
@@ -243,6 +273,16 @@ namespace Tests
             var back = (Setting)XmlUtilities.Deserialise(typeof(Setting), element);
             Assert.Equal("Retry", back.Name);
             Assert.Equal(3, back.Value);
+
+            XmlElement spaced = doc.CreateElement("Stored", "urn:pdu");
+            XmlUtilities.Serialise(new SpacedSetting { Name = "Fan" }, spaced);
+            Assert.Equal("Fan", ((SpacedSetting)XmlUtilities.Deserialise(typeof(SpacedSetting), spaced)).Name);
+        }
+
+        [XmlRoot(Namespace = "urn:pdu")]
+        public class SpacedSetting
+        {
+            public string Name;
         }
 
         [Fact]

@@ -19,8 +19,8 @@ namespace Mirotix.Platform
     //Compress file using GZip
     public void Compress(string srcFilename, string destFilename) 
     {
-      FileStream sourceFile = new FileStream(srcFilename, FileMode.Open, FileAccess.Read, FileShare.Read);
-      GZipStream destFile = new GZipStream(new FileStream(destFilename, FileMode.Create, FileAccess.Write, FileShare.None), CompressionMode.Compress);
+      using FileStream sourceFile = new FileStream(srcFilename, FileMode.Open, FileAccess.Read, FileShare.Read);
+      using GZipStream destFile = new GZipStream(new FileStream(destFilename, FileMode.Create, FileAccess.Write, FileShare.None), CompressionMode.Compress);
 
       byte[] buf = new byte[32768];  // 32KiB buffer
       int reportedPercentage = 0;
@@ -49,8 +49,7 @@ namespace Mirotix.Platform
         }
       } while (true);
 
-      // The streams are not closed if a read or write throws, so an exception leaves both files
-      // open.
+      // The using declarations also close both streams when a read or write throws.
       sourceFile.Close();
       // Closing the GZipStream also closes the underlying destination FileStream and writes the
       // gzip trailer; without it the output is incomplete.

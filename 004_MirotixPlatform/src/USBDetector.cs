@@ -251,8 +251,18 @@ namespace Mirotix.Platform
 		{
 			// Show creates the handle; without it no WM_DEVICECHANGE message would ever reach
 			// WndProc.
-			USBDetectorForm frm = new USBDetectorForm(this);
-			frm.Show();
+			m_form = new USBDetectorForm(this);
+			m_form.Show();
+		}
+
+		private USBDetectorForm m_form;
+
+		// The hidden window goes with the detector.
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				m_form.Dispose();
+			base.Dispose(disposing);
 		}
 
 		// Check WM_DEVICECHANGE messages for device arrival and device removal.

@@ -90,7 +90,7 @@ namespace Mirotix.Platform.Collections
                 newStartingIndex = this.Count;
 
                 foreach (T item in newItems)
-                    base.Add(item);
+                    base.InsertItem(this.Count, item);
             }
 
             // Notify of change OUTSIDE lock...
@@ -105,7 +105,7 @@ namespace Mirotix.Platform.Collections
             this.ClearItems();
         }
 
-        public new void ClearItems()
+        protected override void ClearItems()
         {
             lock (SyncRoot)
             {
@@ -122,7 +122,7 @@ namespace Mirotix.Platform.Collections
             this.InsertItem(index, item);
         }
 
-        public new void InsertItem(int index, T item)
+        protected override void InsertItem(int index, T item)
         {
             IList newItems =
                 new List<T>(capacity: 1);
@@ -173,16 +173,16 @@ namespace Mirotix.Platform.Collections
             this.RemoveItem(index);
         }
 
-        public new void RemoveItem(int index)
+        protected override void RemoveItem(int index)
         {
             IList oldItems =
                 new List<T>(capacity: 1);
 
-            // Read outside the lock; an out-of-range index throws here before anything changes.
-            oldItems.Add(base[index]);
-
             lock (SyncRoot)
             {
+                // Read under the lock; an out-of-range index throws here before anything changes.
+                oldItems.Add(base[index]);
+
                 base.RemoveItem(index);
             }
 
@@ -198,17 +198,17 @@ namespace Mirotix.Platform.Collections
 
         public void MoveItem(int oldIndex, int newIndex)
         {
-            // Read before locking, so a concurrent change could move a different item than
-            // expected.
-            T item = base[oldIndex];
+            T item;
 
             IList oldItems =
                 new List<T>(capacity: 1);
 
-            oldItems.Add(item);
-
             lock (SyncRoot)
             {
+                // Read under the lock, so the item reported is the one moved.
+                item = base[oldIndex];
+                oldItems.Add(item);
+
                 base.RemoveItem(oldIndex);
                 base.InsertItem(newIndex, item);
             }
@@ -218,7 +218,7 @@ namespace Mirotix.Platform.Collections
                 null, newIndex, oldItems, oldIndex);
         }
 
-        public new void SetItem(int index, T item)
+        protected override void SetItem(int index, T item)
         {
             IList newItems =
                 new List<T>(capacity: 1);

@@ -54,6 +54,11 @@ namespace Mirotix.Platform.UIElements
         {
             switch (m_updateState)
             {
+                // No change followed the one reported directly, so the timer stops.
+                case UpdateState.Start:
+                    m_timer.Enabled = false;
+                    break;
+
                 // A change arrived since the last tick, so wait one more interval.
                 case UpdateState.Update:
                     // value changed but not elapased
@@ -70,6 +75,13 @@ namespace Mirotix.Platform.UIElements
                     OnSmartValueChanged(this, EventArgs.Empty);
                     break;
             }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                m_timer.Dispose();
+            base.Dispose(disposing);
         }
 
         private void OnSmartValueChanged(object sender, EventArgs e)

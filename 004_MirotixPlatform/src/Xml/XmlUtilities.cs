@@ -27,7 +27,8 @@ namespace Mirotix.Platform.Xml
     public static object Deserialise(Type t, XmlElement e)
     {
       XmlRootAttribute att = (XmlRootAttribute)Attribute.GetCustomAttribute(t, typeof(XmlRootAttribute));
-      string rootName = (att != null) ? att.ElementName : t.Name;
+      // An XmlRoot that names only a namespace leaves the element name empty; t.Name is used then.
+      string rootName = (att != null && !string.IsNullOrEmpty(att.ElementName)) ? att.ElementName : t.Name;
 
       // XmlSerializer expects the root element name of t, so an element with another name is
       // copied under the expected one. Namespaces are not adjusted.
