@@ -11,17 +11,17 @@ namespace Gardezo.FTDISharp
 	{
 		public enum FT_DATA_BITS : byte
 		{
-			FT_BITS_8 = ( byte )8,
-			FT_BITS_7 = ( byte )7,
+			FT_BITS_8 = 8,
+			FT_BITS_7 = 7,
 		}
 
 		public enum FT_PARITY : byte
 		{
-			FT_PARITY_NONE = ( byte )0,
-			FT_PARITY_ODD = ( byte )1,
-			FT_PARITY_EVEN = ( byte )2,
-			FT_PARITY_MARK = ( byte )3,
-			FT_PARITY_SPACE = ( byte )4,
+			FT_PARITY_NONE = 0,
+			FT_PARITY_ODD = 1,
+			FT_PARITY_EVEN = 2,
+			FT_PARITY_MARK = 3,
+			FT_PARITY_SPACE = 4,
 		}
 
 		public enum FT_STOP_BITS : byte
@@ -29,19 +29,19 @@ namespace Gardezo.FTDISharp
 			/// <summary>
 			/// 0 selects one stop bit and 2 selects two; 1 is not defined here.
 			/// </summary>
-			FT_STOP_BITS_1 = ( byte )0,
-			FT_STOP_BITS_2 = ( byte )2,
+			FT_STOP_BITS_1 = 0,
+			FT_STOP_BITS_2 = 2,
 		}
 
 		public enum FT_FLOW_CONTROL : ushort
 		{
-			FT_FLOW_NONE = ( ushort )0,
+			FT_FLOW_NONE = 0,
 			/// <summary>
 			/// Flow modes sit in the high byte, for example RTS_CTS is 1 &lt;&lt; 8 = 256.
 			/// </summary>
-			FT_FLOW_RTS_CTS = ( ushort )(1 << 8),
-			FT_FLOW_DTR_DSR = ( ushort )(2 << 8),
-			FT_FLOW_XON_XOFF = ( ushort )(4 << 8),
+			FT_FLOW_RTS_CTS = 1 << 8,
+			FT_FLOW_DTR_DSR = 2 << 8,
+			FT_FLOW_XON_XOFF = 4 << 8,
 		}
 
 		/// <summary>
