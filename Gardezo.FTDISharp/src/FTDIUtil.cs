@@ -27,7 +27,7 @@ namespace Gardezo.FTDISharp
 		/// </summary>
 		public static List<string> GetUSBDeviceList( int vendorDevID )
 		{
-			List<string> it = new List<string>();
+			List<string> serials = new List<string>();
 
 			UInt32 ftdiDeviceCount = 0;
 			FTDI.FT_STATUS ftStatus = FTDI.FT_STATUS.FT_OK;
@@ -40,11 +40,11 @@ namespace Gardezo.FTDISharp
 
 			// Check status
 			if ( ftStatus != FTDI.FT_STATUS.FT_OK )
-				return it;
+				return serials;
 
 			// If no devices available, then count will be 0
 			if ( ftdiDeviceCount == 0 )
-				return it;
+				return serials;
 
 			// Allocate storage
 			FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList = new FTDI.FT_DEVICE_INFO_NODE[ ftdiDeviceCount ];
@@ -58,7 +58,7 @@ namespace Gardezo.FTDISharp
 			{
 				// An enumeration failure gives an empty list rather than an exception, so a caller
 				// polling on a timer never sees an error here.
-				return it;
+				return serials;
 			}
 
 			for ( int i = 0; i < ftdiDeviceCount; ++i )
@@ -69,15 +69,15 @@ namespace Gardezo.FTDISharp
 					// "UnknownSerialNumber". Several such devices produce duplicate entries, so
 					// the list is not a set of unique keys.
 					if ( ftdiDeviceList[ i ].SerialNumber != "" )
-						it.Add( ftdiDeviceList[ i ].SerialNumber );
+						serials.Add( ftdiDeviceList[ i ].SerialNumber );
 					else
-						it.Add( "UnknownSerialNumber" );
+						serials.Add( "UnknownSerialNumber" );
 				}
 
 			}
 
 			// Return the list
-			return it;
+			return serials;
 		}
 
 		/// <summary>
