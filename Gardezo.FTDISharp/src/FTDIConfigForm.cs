@@ -15,7 +15,7 @@ namespace Gardezo.FTDISharp
 		private IContainer components;
 		private Button m_okBtn;
 		private TextBox m_snTB;
-		private Button m_writeConfBtn;
+		private Button m_selectFileBtn;
 		private ComboBox m_devCB;
 		private Label label1;
 		private Label label2;
@@ -184,7 +184,7 @@ namespace Gardezo.FTDISharp
 		{
 			this.m_okBtn = new System.Windows.Forms.Button();
 			this.m_snTB = new System.Windows.Forms.TextBox();
-			this.m_writeConfBtn = new System.Windows.Forms.Button();
+			this.m_selectFileBtn = new System.Windows.Forms.Button();
 			this.m_devCB = new System.Windows.Forms.ComboBox();
 			this.label1 = new System.Windows.Forms.Label();
 			this.label2 = new System.Windows.Forms.Label();
@@ -212,15 +212,15 @@ namespace Gardezo.FTDISharp
 			this.m_snTB.TabIndex = 2;
 			this.m_snTB.TextChanged += new System.EventHandler(this.OnSNTBChanged);
 			// 
-			// m_writeConfBtn
+			// m_selectFileBtn
 			// 
-			this.m_writeConfBtn.Location = new System.Drawing.Point(326, 62);
-			this.m_writeConfBtn.Name = "m_writeConfBtn";
-			this.m_writeConfBtn.Size = new System.Drawing.Size(75, 23);
-			this.m_writeConfBtn.TabIndex = 3;
-			this.m_writeConfBtn.Text = "Select...";
-			this.m_writeConfBtn.UseVisualStyleBackColor = true;
-			this.m_writeConfBtn.Click += new System.EventHandler(this.OnSelectFileBtnClick);
+			this.m_selectFileBtn.Location = new System.Drawing.Point(326, 62);
+			this.m_selectFileBtn.Name = "m_selectFileBtn";
+			this.m_selectFileBtn.Size = new System.Drawing.Size(75, 23);
+			this.m_selectFileBtn.TabIndex = 3;
+			this.m_selectFileBtn.Text = "Select...";
+			this.m_selectFileBtn.UseVisualStyleBackColor = true;
+			this.m_selectFileBtn.Click += new System.EventHandler(this.OnSelectFileBtnClick);
 			// 
 			// m_devCB
 			// 
@@ -299,7 +299,7 @@ namespace Gardezo.FTDISharp
 			this.Controls.Add(this.label2);
 			this.Controls.Add(this.label1);
 			this.Controls.Add(this.m_devCB);
-			this.Controls.Add(this.m_writeConfBtn);
+			this.Controls.Add(this.m_selectFileBtn);
 			this.Controls.Add(this.m_snTB);
 			this.Controls.Add(this.m_okBtn);
 			this.Name = "FTDIConfigForm";
