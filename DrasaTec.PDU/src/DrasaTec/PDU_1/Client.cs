@@ -158,8 +158,8 @@ namespace DrasaTec.PDU_1
 
 				// The expected opcode must be in place before the request is written, because the
 				// receive handler compares the reply against it.
-				_ResponseID = 0x01;
-				_Core.WriteMessageBegin(0x01);
+				_ResponseID = (byte)Message.IssueResetReturn;
+				_Core.WriteMessageBegin((byte)Message.IssueReset);
 
 				_Core.WriteMessageEnd();
 
@@ -178,8 +178,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x1A;
-				_Core.WriteMessageBegin(0x1A);
+				_ResponseID = (byte)Message.PollReturn;
+				_Core.WriteMessageBegin((byte)Message.Poll);
 
 				_Core.WriteMessageEnd();
 
@@ -201,8 +201,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x20;
-				_Core.WriteMessageBegin(0x20);
+				_ResponseID = (byte)Message.SetPartNumberReturn;
+				_Core.WriteMessageBegin((byte)Message.SetPartNumber);
 
 	// Encoding.ASCII gives one byte per character, so the 15-byte limit is a 15-character limit,
 	// and the zero terminator goes after it. An empty string sends only the terminator.
@@ -234,8 +234,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x0E;
-				_Core.WriteMessageBegin(0x0E);
+				_ResponseID = (byte)Message.GetPartNumberReturn;
+				_Core.WriteMessageBegin((byte)Message.GetPartNumber);
 
 				_Core.WriteMessageEnd();
 
@@ -270,8 +270,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x25;
-				_Core.WriteMessageBegin(0x25);
+				_ResponseID = (byte)Message.SetSerialNumberReturn;
+				_Core.WriteMessageBegin((byte)Message.SetSerialNumber);
 
 	byte[] snumarr = Encoding.ASCII.GetBytes(snum);
 
@@ -302,8 +302,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x19;
-				_Core.WriteMessageBegin(0x19);
+				_ResponseID = (byte)Message.GetSerialNumberReturn;
+				_Core.WriteMessageBegin((byte)Message.GetSerialNumber);
 
 				_Core.WriteMessageEnd();
 
@@ -336,8 +336,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x1E;
-				_Core.WriteMessageBegin(0x1E);
+				_ResponseID = (byte)Message.SetCommonParameterReturn;
+				_Core.WriteMessageBegin((byte)Message.SetCommonParameter);
 
 	_Core.WriteByte((byte)param);
 	_Core.WriteUInt16(value);
@@ -357,8 +357,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x0A;
-				_Core.WriteMessageBegin(0x0A);
+				_ResponseID = (byte)Message.GetCommonParameterReturn;
+				_Core.WriteMessageBegin((byte)Message.GetCommonParameter);
 
 	_Core.WriteByte((byte)param);
 
@@ -381,8 +381,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x0F;
-				_Core.WriteMessageBegin(0x0F);
+				_ResponseID = (byte)Message.GetPDUOnTimeReturn;
+				_Core.WriteMessageBegin((byte)Message.GetPDUOnTime);
 
 				_Core.WriteMessageEnd();
 
@@ -403,8 +403,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x0C;
-				_Core.WriteMessageBegin(0x0C);
+				_ResponseID = (byte)Message.GetFanOnTimeReturn;
+				_Core.WriteMessageBegin((byte)Message.GetFanOnTime);
 
 				_Core.WriteMessageEnd();
 
@@ -425,8 +425,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x1F;
-				_Core.WriteMessageBegin(0x1F);
+				_ResponseID = (byte)Message.SetOperatingModeReturn;
+				_Core.WriteMessageBegin((byte)Message.SetOperatingMode);
 
 	_Core.WriteByte((byte)mode);
 
@@ -445,8 +445,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x0D;
-				_Core.WriteMessageBegin(0x0D);
+				_ResponseID = (byte)Message.GetOperatingModeReturn;
+				_Core.WriteMessageBegin((byte)Message.GetOperatingMode);
 
 				_Core.WriteMessageEnd();
 
@@ -468,8 +468,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x04;
-				_Core.WriteMessageBegin(0x04);
+				_ResponseID = (byte)Message.DownloadStartReturn;
+				_Core.WriteMessageBegin((byte)Message.DownloadStart);
 
 	data.Write(_Core);
 
@@ -492,8 +492,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x02;
-				_Core.WriteMessageBegin(0x02);
+				_ResponseID = (byte)Message.DownloadReturn;
+				_Core.WriteMessageBegin((byte)Message.Download);
 
 	data.Write(_Core);
 
@@ -512,8 +512,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x03;
-				_Core.WriteMessageBegin(0x03);
+				_ResponseID = (byte)Message.DownloadEndReturn;
+				_Core.WriteMessageBegin((byte)Message.DownloadEnd);
 
 	data.Write(_Core);
 
@@ -532,8 +532,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x06;
-				_Core.WriteMessageBegin(0x06);
+				_ResponseID = (byte)Message.GetADCDataReturn;
+				_Core.WriteMessageBegin((byte)Message.GetADCData);
 
 				_Core.WriteMessageEnd();
 
@@ -565,8 +565,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x17;
-				_Core.WriteMessageBegin(0x17);
+				_ResponseID = (byte)Message.GetPWMDataReturn;
+				_Core.WriteMessageBegin((byte)Message.GetPWMData);
 
 				_Core.WriteMessageEnd();
 
@@ -597,8 +597,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x22;
-				_Core.WriteMessageBegin(0x22);
+				_ResponseID = (byte)Message.SetPsuParameterReturn;
+				_Core.WriteMessageBegin((byte)Message.SetPsuParameter);
 
 	_Core.WriteByte((byte)psu);
 	_Core.WriteByte((byte)param);
@@ -619,8 +619,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x14;
-				_Core.WriteMessageBegin(0x14);
+				_ResponseID = (byte)Message.GetPsuParameterReturn;
+				_Core.WriteMessageBegin((byte)Message.GetPsuParameter);
 
 	_Core.WriteByte((byte)psu);
 	_Core.WriteByte((byte)param);
@@ -644,8 +644,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x23;
-				_Core.WriteMessageBegin(0x23);
+				_ResponseID = (byte)Message.SetPwmClosedLoopReturn;
+				_Core.WriteMessageBegin((byte)Message.SetPwmClosedLoop);
 
 	_Core.WriteByte((byte)psu);
 	_Core.WriteBool(closed);
@@ -665,8 +665,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x16;
-				_Core.WriteMessageBegin(0x16);
+				_ResponseID = (byte)Message.GetPwmClosedLoopReturn;
+				_Core.WriteMessageBegin((byte)Message.GetPwmClosedLoop);
 
 	_Core.WriteByte((byte)psu);
 
@@ -689,8 +689,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x24;
-				_Core.WriteMessageBegin(0x24);
+				_ResponseID = (byte)Message.SetPwmDutyReturn;
+				_Core.WriteMessageBegin((byte)Message.SetPwmDuty);
 
 	_Core.WriteByte((byte)psu);
 	_Core.WriteUInt16(pwmDuty);
@@ -710,8 +710,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x18;
-				_Core.WriteMessageBegin(0x18);
+				_ResponseID = (byte)Message.GetPwmDutyReturn;
+				_Core.WriteMessageBegin((byte)Message.GetPwmDuty);
 
 	_Core.WriteByte((byte)psu);
 
@@ -734,8 +734,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x15;
-				_Core.WriteMessageBegin(0x15);
+				_ResponseID = (byte)Message.GetPsuStateReturn;
+				_Core.WriteMessageBegin((byte)Message.GetPsuState);
 
 	_Core.WriteByte((byte)psu);
 
@@ -758,8 +758,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x13;
-				_Core.WriteMessageBegin(0x13);
+				_ResponseID = (byte)Message.GetPsuFaultReturn;
+				_Core.WriteMessageBegin((byte)Message.GetPsuFault);
 
 				_Core.WriteMessageEnd();
 
@@ -780,8 +780,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x21;
-				_Core.WriteMessageBegin(0x21);
+				_ResponseID = (byte)Message.SetPortParameterReturn;
+				_Core.WriteMessageBegin((byte)Message.SetPortParameter);
 
 	_Core.WriteByte((byte)port);
 	_Core.WriteByte((byte)param);
@@ -802,8 +802,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x11;
-				_Core.WriteMessageBegin(0x11);
+				_ResponseID = (byte)Message.GetPortParameterReturn;
+				_Core.WriteMessageBegin((byte)Message.GetPortParameter);
 
 	_Core.WriteByte((byte)port);
 	_Core.WriteByte((byte)param);
@@ -827,8 +827,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x12;
-				_Core.WriteMessageBegin(0x12);
+				_ResponseID = (byte)Message.GetPortStateReturn;
+				_Core.WriteMessageBegin((byte)Message.GetPortState);
 
 	_Core.WriteByte((byte)port);
 
@@ -851,8 +851,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x10;
-				_Core.WriteMessageBegin(0x10);
+				_ResponseID = (byte)Message.GetPortFaultReturn;
+				_Core.WriteMessageBegin((byte)Message.GetPortFault);
 
 				_Core.WriteMessageEnd();
 
@@ -873,8 +873,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x07;
-				_Core.WriteMessageBegin(0x07);
+				_ResponseID = (byte)Message.GetAdcScaleFactorReturn;
+				_Core.WriteMessageBegin((byte)Message.GetAdcScaleFactor);
 
 	_Core.WriteByte((byte)type);
 
@@ -898,8 +898,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x1C;
-				_Core.WriteMessageBegin(0x1C);
+				_ResponseID = (byte)Message.SetAdcScaleFactorReturn;
+				_Core.WriteMessageBegin((byte)Message.SetAdcScaleFactor);
 
 	_Core.WriteByte((byte)type);
 
@@ -920,8 +920,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x08;
-				_Core.WriteMessageBegin(0x08);
+				_ResponseID = (byte)Message.GetAdcSpeedSettingReturn;
+				_Core.WriteMessageBegin((byte)Message.GetAdcSpeedSetting);
 
 				_Core.WriteMessageEnd();
 
@@ -942,8 +942,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x1D;
-				_Core.WriteMessageBegin(0x1D);
+				_ResponseID = (byte)Message.SetAdcSpeedSettingReturn;
+				_Core.WriteMessageBegin((byte)Message.SetAdcSpeedSetting);
 
 	setting.Write(_Core);
 
@@ -962,8 +962,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x05;
-				_Core.WriteMessageBegin(0x05);
+				_ResponseID = (byte)Message.GetAdcAveragingReturn;
+				_Core.WriteMessageBegin((byte)Message.GetAdcAveraging);
 
 				_Core.WriteMessageEnd();
 
@@ -983,8 +983,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x1B;
-				_Core.WriteMessageBegin(0x1B);
+				_ResponseID = (byte)Message.SetAdcAveragingReturn;
+				_Core.WriteMessageBegin((byte)Message.SetAdcAveraging);
 
 	_Core.WriteUInt16(value);
 
@@ -1003,8 +1003,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x09;
-				_Core.WriteMessageBegin(0x09);
+				_ResponseID = (byte)Message.GetAdcTimeTakenReturn;
+				_Core.WriteMessageBegin((byte)Message.GetAdcTimeTaken);
 
 				_Core.WriteMessageEnd();
 
@@ -1024,8 +1024,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x26;
-				_Core.WriteMessageBegin(0x26);
+				_ResponseID = (byte)Message.WriteConfigDataReturn;
+				_Core.WriteMessageBegin((byte)Message.WriteConfigData);
 
 				_Core.WriteMessageEnd();
 
@@ -1041,8 +1041,8 @@ namespace DrasaTec.PDU_1
 			{
 				CheckForErrors();
 
-				_ResponseID = 0x0B;
-				_Core.WriteMessageBegin(0x0B);
+				_ResponseID = (byte)Message.GetConfigVersionReturn;
+				_Core.WriteMessageBegin((byte)Message.GetConfigVersion);
 
 				_Core.WriteMessageEnd();
 
@@ -1085,7 +1085,7 @@ namespace DrasaTec.PDU_1
 
 				// Opcode 0x00 while a request is pending is an error reply; its next byte is the
 				// exception type.
-				if (_ResponseID != -1 && opCode == 0x00)
+				if (_ResponseID != -1 && opCode == (byte)Message.DrasaTecException)
 				{
 					_Exception = new DrasaTecException((DrasaTecException.ExceptionType)_Core.ReadByte());
 				}
