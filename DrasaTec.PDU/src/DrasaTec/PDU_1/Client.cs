@@ -186,11 +186,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	var retVal = new Info();
-	// The value returned by Read is kept, not the instance it was called on.
-	retVal = retVal.Read(_Core);
-
-                return retVal;
+                return new Info().Read(_Core);
 			}
 		}
 
@@ -243,23 +239,21 @@ namespace DrasaTec.PDU_1
 				CheckForErrors();
 
 	// One byte beyond the 15-character maximum holds the terminator. Example: bytes 'A','B','C',0
-	// stop the loop with retVal__1i = 3.
-	byte[] retVal__1 = new byte[15 + 1];
-	int retVal__1i = 0;
-	while ((retVal__1i < retVal__1.Length) && ((retVal__1[retVal__1i] = _Core.ReadByte()) != 0))
+	// stop the loop with length = 3.
+	byte[] buffer = new byte[15 + 1];
+	int length = 0;
+	while ((length < buffer.Length) && ((buffer[length] = _Core.ReadByte()) != 0))
 	{
-		retVal__1i++;
+		length++;
 	}
 
 	// Sixteen non-zero bytes mean no terminator arrived within the limit.
-	if (retVal__1i == retVal__1.Length)
+	if (length == buffer.Length)
 	{
 		throw new Exception("Received string length for retVal exceeds maximum size of 15");
 	}
 
-	string retVal = Encoding.ASCII.GetString(retVal__1, 0, retVal__1i);
-
-                return retVal;
+                return Encoding.ASCII.GetString(buffer, 0, length);
 			}
 		}
 
@@ -311,21 +305,19 @@ namespace DrasaTec.PDU_1
 				CheckForErrors();
 
 	// Same layout as the part number, with a 12-character maximum plus terminator.
-	byte[] retVal__2 = new byte[12 + 1];
-	int retVal__2i = 0;
-	while ((retVal__2i < retVal__2.Length) && ((retVal__2[retVal__2i] = _Core.ReadByte()) != 0))
+	byte[] buffer = new byte[12 + 1];
+	int length = 0;
+	while ((length < buffer.Length) && ((buffer[length] = _Core.ReadByte()) != 0))
 	{
-		retVal__2i++;
+		length++;
 	}
 
-	if (retVal__2i == retVal__2.Length)
+	if (length == buffer.Length)
 	{
 		throw new Exception("Received string length for retVal exceeds maximum size of 12");
 	}
 
-	string retVal = Encoding.ASCII.GetString(retVal__2, 0, retVal__2i);
-
-                return retVal;
+                return Encoding.ASCII.GetString(buffer, 0, length);
 			}
 		}
 
@@ -368,9 +360,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	ushort retVal = _Core.ReadUInt16();
-
-                return retVal;
+                return _Core.ReadUInt16();
 			}
 		}
 
@@ -389,10 +379,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	var retVal = new LogTime();
-	retVal = retVal.Read(_Core);
-
-                return retVal;
+                return new LogTime().Read(_Core);
 			}
 		}
 
@@ -411,10 +398,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	var retVal = new LogTime();
-	retVal = retVal.Read(_Core);
-
-                return retVal;
+                return new LogTime().Read(_Core);
 			}
 		}
 
@@ -455,9 +439,7 @@ namespace DrasaTec.PDU_1
 
 	// The cast does not check the value, so an undefined mode byte comes back as an unnamed Modes
 	// value.
-	Modes retVal = (Modes)_Core.ReadByte();
-
-                return retVal;
+                return (Modes)_Core.ReadByte();
 			}
 		}
 
@@ -631,9 +613,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	ushort retVal = _Core.ReadUInt16();
-
-                return retVal;
+                return _Core.ReadUInt16();
 			}
 		}
 
@@ -676,9 +656,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	bool retVal = _Core.ReadBool();
-
-                return retVal;
+                return _Core.ReadBool();
 			}
 		}
 
@@ -721,9 +699,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	ushort retVal = _Core.ReadUInt16();
-
-                return retVal;
+                return _Core.ReadUInt16();
 			}
 		}
 
@@ -745,9 +721,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	PsuStates retVal = (PsuStates)_Core.ReadByte();
-
-                return retVal;
+                return (PsuStates)_Core.ReadByte();
 			}
 		}
 
@@ -766,10 +740,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	var retVal = new PsuFault();
-	retVal = retVal.Read(_Core);
-
-                return retVal;
+                return new PsuFault().Read(_Core);
 			}
 		}
 
@@ -814,9 +785,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	ushort retVal = _Core.ReadUInt16();
-
-                return retVal;
+                return _Core.ReadUInt16();
 			}
 		}
 
@@ -838,9 +807,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	PortStates retVal = (PortStates)_Core.ReadByte();
-
-                return retVal;
+                return (PortStates)_Core.ReadByte();
 			}
 		}
 
@@ -859,10 +826,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	var retVal = new PortFault();
-	retVal = retVal.Read(_Core);
-
-                return retVal;
+                return new PortFault().Read(_Core);
 			}
 		}
 
@@ -884,10 +848,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	var retVal = new AdcScaling();
-	retVal = retVal.Read(_Core);
-
-                return retVal;
+                return new AdcScaling().Read(_Core);
 			}
 		}
 
@@ -928,10 +889,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	var retVal = new AdcSpeedSetting();
-	retVal = retVal.Read(_Core);
-
-                return retVal;
+                return new AdcSpeedSetting().Read(_Core);
 			}
 		}
 
@@ -970,9 +928,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	UInt16 retVal = _Core.ReadUInt16();
-
-                return retVal;
+                return _Core.ReadUInt16();
 			}
 		}
 
@@ -1011,9 +967,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	ushort retVal = _Core.ReadUInt16();
-
-                return retVal;
+                return _Core.ReadUInt16();
 			}
 		}
 
@@ -1049,9 +1003,7 @@ namespace DrasaTec.PDU_1
 				_Event.WaitOne();
 				CheckForErrors();
 
-	ushort retVal = _Core.ReadUInt16();
-
-                return retVal;
+                return _Core.ReadUInt16();
 			}
 		}
 
