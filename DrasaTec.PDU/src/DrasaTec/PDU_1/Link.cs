@@ -782,61 +782,61 @@ namespace DrasaTec.PDU_1
 			LogReceived(IsRxSet(Flags.SO) || 0 == _RxBuffer[2] ? 4 : _RxBuffer[2] + 6);
 			switch (_ProtocolState)
 			{
-				case ProtocolState.LISTEN: A(); break;
-				case ProtocolState.SYN_SENT: B(); break;
+				case ProtocolState.LISTEN: ProcessListen(); break;
+				case ProtocolState.SYN_SENT: ProcessSynSent(); break;
 				case ProtocolState.SYN_RECEIVED:
 				{
 					// Within each state the checks run in a fixed order, and the first one that
 					// returns true ends processing of the packet; reordering them changes which
 					// flag wins when several are set.
-					if (C1()) { break; }
-					if (D1()) { break; }
-					if (E()) { break; }
-					if (F1()) { break; }
-					H1();
-					I1();
+					if (CheckSynReceivedSequence()) { break; }
+					if (CheckSynReceivedReset()) { break; }
+					if (CheckSyn()) { break; }
+					if (CheckSynReceivedAck()) { break; }
+					EnterEstablished();
+					DeliverData();
 				} break;
 				case ProtocolState.ESTABLISHED:
 				{
-					if (C2()) { break; }
-					if (D2()) { break; }
-					if (E()) { break; }
-					if (F2()) { break; }
-					if (H2()) { break; }
-					I1();
+					if (CheckSequence()) { break; }
+					if (CheckReset()) { break; }
+					if (CheckSyn()) { break; }
+					if (CheckAck()) { break; }
+					if (CheckFin()) { break; }
+					DeliverData();
 				} break;
 				case ProtocolState.FIN_WAIT:
 				{
-					if (C2()) { break; }
-					if (D2()) { break; }
-					if (E()) { break; }
-					if (F3()) { break; }
-					H3();
+					if (CheckSequence()) { break; }
+					if (CheckReset()) { break; }
+					if (CheckSyn()) { break; }
+					if (CheckClosingAck()) { break; }
+					CheckFinWaitFin();
 				} break;
 				case ProtocolState.LAST_ACK:
 				{
-					if (C2()) { break; }
-					if (D3()) { break; }
-					if (E()) { break; }
-					if (F3()) { break; }
-					H4();
+					if (CheckSequence()) { break; }
+					if (CheckClosingReset()) { break; }
+					if (CheckSyn()) { break; }
+					if (CheckClosingAck()) { break; }
+					CheckLastAck();
 				} break;
 				case ProtocolState.CLOSING:
 				{
-					if (C2()) { break; }
-					if (D3()) { break; }
-					if (E()) { break; }
-					if (F3()) { break; }
-					H5();
+					if (CheckSequence()) { break; }
+					if (CheckClosingReset()) { break; }
+					if (CheckSyn()) { break; }
+					if (CheckClosingAck()) { break; }
+					CheckClosing();
 				} break;
 				case ProtocolState.TIME_WAIT:
 				{
-					if (D3()) { break; }
-					if (E()) { break; }
-					if (F3()) { break; }
-					H6();
+					if (CheckClosingReset()) { break; }
+					if (CheckSyn()) { break; }
+					if (CheckClosingAck()) { break; }
+					CheckTimeWaitFin();
 				} break;
-				case ProtocolState.CLOSED: G(); break;
+				case ProtocolState.CLOSED: ProcessClosed(); break;
 			}
 		}
 
@@ -844,9 +844,9 @@ namespace DrasaTec.PDU_1
 
 		#region Top Level
 
-		private void A()
+		private void ProcessListen()
 		{
-			Log("A()");
+			Log("ProcessListen()");
 			if (IsRxSet(Flags.RST))
 			{
 				return;
@@ -868,9 +868,9 @@ namespace DrasaTec.PDU_1
 			}
 		}
 
-		private void B()
+		private void ProcessSynSent()
 		{
-			Log("B()");
+			Log("ProcessSynSent()");
 			// First check the acknowledgment bit.
 			if ((IsRxSet(Flags.ACK)) && (_SeqNumber == IsRxSet(Flags.AN)))
 			{
@@ -920,9 +920,9 @@ namespace DrasaTec.PDU_1
 
 		#region First
 
-		private bool C1()
+		private bool CheckSynReceivedSequence()
 		{
-			Log("C1()");
+			Log("CheckSynReceivedSequence()");
 			// A packet whose SN matches the expected bit is new; otherwise it is a duplicate and
 			// is re-acknowledged, unless it is RST or FIN.
 			if (_AckNumber == IsRxSet(Flags.SN))
@@ -940,9 +940,9 @@ namespace DrasaTec.PDU_1
 			return true;
 		}
 
-		private bool D1()
+		private bool CheckSynReceivedReset()
 		{
-			Log("D1()");
+			Log("CheckSynReceivedReset()");
 			if (!IsRxSet(Flags.RST))
 			{
 				return false;
@@ -962,9 +962,9 @@ namespace DrasaTec.PDU_1
 			return true;
 		}
 
-		private bool E()
+		private bool CheckSyn()
 		{
-			Log("E()");
+			Log("CheckSyn()");
 			if (!IsRxSet(Flags.SYN))
 			{
 				return false;
@@ -984,9 +984,9 @@ namespace DrasaTec.PDU_1
 			return true;
 		}
 
-		private bool F1()
+		private bool CheckSynReceivedAck()
 		{
-			Log("F1()");
+			Log("CheckSynReceivedAck()");
 			if (!IsRxSet(Flags.ACK))
 			{
 				return true;
@@ -1017,9 +1017,9 @@ namespace DrasaTec.PDU_1
 			}
 		}
 
-		private void G()
+		private void ProcessClosed()
 		{
-			Log("G()");
+			Log("ProcessClosed()");
 			if (IsRxSet(Flags.ACK))
 			{
 				_SeqNumber = IsRxSet(Flags.AN);
@@ -1034,9 +1034,9 @@ namespace DrasaTec.PDU_1
 			}
 		}
 
-		private void H1()
+		private void EnterEstablished()
 		{ // Switch to ESTABLISHED state and continue processing
-			Log("H1()");
+			Log("EnterEstablished()");
 			_SeqNumber = IsRxSet(Flags.AN);
 			_ReadyToSendData = true;
 			_ProtocolState = ProtocolState.ESTABLISHED;
@@ -1047,9 +1047,9 @@ namespace DrasaTec.PDU_1
 
 		#region Second
 
-		private bool C2()
+		private bool CheckSequence()
 		{
-			Log("C2()");
+			Log("CheckSequence()");
 			// Only packets that consume a sequence number are checked for duplicates. Bare ACKs
 			// pass straight through.
 			if (IsRxSet(Flags.SO | Flags.RST | Flags.FIN | Flags.SYN) || 0 < _RxBuffer[2])
@@ -1085,9 +1085,9 @@ namespace DrasaTec.PDU_1
 			return false;
 		}
 
-		private bool D2()
+		private bool CheckReset()
 		{
-			Log("D2()");
+			Log("CheckReset()");
 			if (!IsRxSet(Flags.RST))
 			{
 				return false;
@@ -1099,9 +1099,9 @@ namespace DrasaTec.PDU_1
 			return true;
 		}
 
-		private bool F2()
+		private bool CheckAck()
 		{ // continue processing
-			Log("F2()");
+			Log("CheckAck()");
 			if (IsRxSet(Flags.ACK))
 			{
 				if (_SeqNumber != IsRxSet(Flags.AN))
@@ -1136,9 +1136,9 @@ namespace DrasaTec.PDU_1
 			return true;
 		}
 
-		private bool F3()
+		private bool CheckClosingAck()
 		{
-			Log("F3()");
+			Log("CheckClosingAck()");
 			if (!IsRxSet(Flags.ACK))
 			{
 				return true;
@@ -1148,9 +1148,9 @@ namespace DrasaTec.PDU_1
 			return false;
 		}
 
-		private bool H2()
+		private bool CheckFin()
 		{
-			Log("H2()");
+			Log("CheckFin()");
 			if (!IsRxSet(Flags.FIN))
 			{
 				return false;
@@ -1168,9 +1168,9 @@ namespace DrasaTec.PDU_1
 			return true;
 		}
 
-		private bool H3()
+		private bool CheckFinWaitFin()
 		{
-			Log("H3()");
+			Log("CheckFinWaitFin()");
 			if (!IsRxSet(Flags.FIN))
 			{
 				return true;
@@ -1208,9 +1208,9 @@ namespace DrasaTec.PDU_1
 			return true;
 		}
 
-		private bool H4()
+		private bool CheckLastAck()
 		{
-			Log("H4()");
+			Log("CheckLastAck()");
 			if (_SeqNumber != IsRxSet(Flags.AN))
 			{
 				_RetransmissionTimerEnabled = false;
@@ -1219,9 +1219,9 @@ namespace DrasaTec.PDU_1
 			return true;
 		}
 
-		private bool H5()
+		private bool CheckClosing()
 		{
-			Log("H5()");
+			Log("CheckClosing()");
 			if (_SeqNumber != IsRxSet(Flags.AN))
 			{
 				_WaitTimer.Change(2 * _RetransmissionTimeout, Timeout.Infinite);
@@ -1230,9 +1230,9 @@ namespace DrasaTec.PDU_1
 			return true;
 		}
 
-		private bool H6()
+		private bool CheckTimeWaitFin()
 		{
-			Log("H6()");
+			Log("CheckTimeWaitFin()");
 			if (!IsRxSet(Flags.ACK))
 			{
 				return true;
@@ -1257,9 +1257,9 @@ namespace DrasaTec.PDU_1
 
 		#region Third
 
-		private bool D3()
+		private bool CheckClosingReset()
 		{
-			Log("D3()");
+			Log("CheckClosingReset()");
 			if (!IsRxSet(Flags.RST))
 			{
 				return false;
@@ -1270,9 +1270,9 @@ namespace DrasaTec.PDU_1
 			return true;
 		}
 
-		private void I1()
+		private void DeliverData()
 		{
-			Log("I1()");
+			Log("DeliverData()");
 			if (IsRxSet(Flags.SO))
 			{ // send Ack
 				_AckNumber = !IsRxSet(Flags.SN);
