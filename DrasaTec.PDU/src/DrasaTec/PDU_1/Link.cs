@@ -219,7 +219,7 @@ namespace DrasaTec.PDU_1
 			byte drasatecVersion = GetDrasatecVersion();
 			// Only a version confirmed by the peer over the pre-connect probes lets the handshake
 			// start; otherwise the stream is closed and a VersionException is thrown.
-			if (drasatecVersion == (byte)VersionInfo.CoreVersion)
+			if (drasatecVersion == VersionInfo.CoreVersion)
 			{
 				Open(true);
 				return;
@@ -523,7 +523,7 @@ namespace DrasaTec.PDU_1
 				// with the core version. This is the responder side of GetDrasatecVersion.
 				if (_RxState == RxState.DetectSynch && _ProtocolState == ProtocolState.LISTEN && PRE_CONNECT == _RxBuffer[_RxPos])
 				{
-					_Stream.Write(new byte[1] { (byte)VersionInfo.CoreVersion }, 0, 1);
+					_Stream.Write(new byte[1] { VersionInfo.CoreVersion }, 0, 1);
 					continue;
 				}
 
@@ -769,7 +769,7 @@ namespace DrasaTec.PDU_1
 
 			if (1 == buffer[2] % 2)
 			{ // Restore the original packet data
-				dataLength = (byte)(dataLength - 1);
+				dataLength--;
 				buffer[dataLength + 4] = buffer[dataLength + 5];
 				buffer[dataLength + 5] = buffer[dataLength + 6];
 			}
@@ -1116,7 +1116,7 @@ namespace DrasaTec.PDU_1
 						// to 50 to 1000. For example, from SRTT 1000 and a 200 ms sample: SRTT =
 						// 880, RTO = 1000 (clamped from 1452).
 						_SmoothedRoundTripTime = (int)((SRTT_SMOOTHING_FACTOR * _SmoothedRoundTripTime) + ((1.0 - SRTT_SMOOTHING_FACTOR) * roundTripTime));
-						_RetransmissionTimeout = (int)Math.Min((double)RTO_UPPER_BOUND, Math.Max((double)RTO_LOWER_BOUND, RTO_DELAY_VARIANCE_FACTOR * _SmoothedRoundTripTime));
+						_RetransmissionTimeout = (int)Math.Min(RTO_UPPER_BOUND, Math.Max(RTO_LOWER_BOUND, RTO_DELAY_VARIANCE_FACTOR * _SmoothedRoundTripTime));
 					}
 					_SeqNumber = IsRxSet(Flags.AN);
 					_ReadyToSendData = true;
