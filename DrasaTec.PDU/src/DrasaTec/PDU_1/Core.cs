@@ -37,7 +37,7 @@ namespace DrasaTec.PDU_1
             remove { m_link.Closed -= value; }
         }
 
-        public event MessageReceivedEventhandler MessageReceived;
+        public event MessageReceivedEventHandler MessageReceived;
 
         private void OnLinkClosed(object sender, ClosedEventArgs e)
         {
@@ -316,7 +316,7 @@ namespace DrasaTec.PDU_1
 
         private void OnMessageReceived()
         {
-            MessageReceivedEventhandler messageReceived = MessageReceived;
+            MessageReceivedEventHandler messageReceived = MessageReceived;
             if (null != messageReceived)
             {
                 messageReceived();
@@ -331,7 +331,7 @@ namespace DrasaTec.PDU_1
 
             CLOSED,
         }
-        internal delegate void MessageReceivedEventhandler();
+        internal delegate void MessageReceivedEventHandler();
 
     }
 }

@@ -178,11 +178,11 @@ namespace DrasaTec.PDU_1
 		/// </summary>
 		public event EventHandler<ClosedEventArgs> Closed;
 
-		internal delegate void MessageReceivedEventhandler(byte[] message);
+		internal delegate void MessageReceivedEventHandler(byte[] message);
 		/// <summary>
 		/// Indicates that a message was received.
 		/// </summary>
-		public event MessageReceivedEventhandler MessageReceived;
+		public event MessageReceivedEventHandler MessageReceived;
 
 		#endregion
 
@@ -1372,7 +1372,7 @@ namespace DrasaTec.PDU_1
 
 		private void OnMessageReceived(byte[] buffer, int offset, int count)
 		{
-			MessageReceivedEventhandler del = MessageReceived;
+			MessageReceivedEventHandler del = MessageReceived;
 			if (null != del)
 			{
 				byte[] msg = new byte[count];

@@ -95,7 +95,7 @@ namespace DrasaTec.PDU_1
 			// Both event handlers are attached before Accept, so messages and closes that happen
 			// during or right after Accept are not missed.
 			_Core = new Core(new Link(stm, debug ? _Logger : null));
-			_Core.MessageReceived += new Core.MessageReceivedEventhandler(_Core_MessageReceived);
+			_Core.MessageReceived += new Core.MessageReceivedEventHandler(_Core_MessageReceived);
 			_Core.Closed += new EventHandler<ClosedEventArgs>(_Core_Closed);
 			_Core.Accept(VersionInfo);
 		}
