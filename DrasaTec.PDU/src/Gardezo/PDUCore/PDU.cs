@@ -30,19 +30,19 @@ namespace Gardezo.PDUCore
 			// State is read once so the three state checks below see the same value.
 			PortStates state = State;
 			AlarmState alarmState = new AlarmState ();
-			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (0x0001)) != 0)
+			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (byte)PortAlarms.currentHigh) != 0)
 				alarmState.CurrentHigh = true;
-			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (0x0002)) != 0)
+			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (byte)PortAlarms.currentLow) != 0)
 				alarmState.CurrentLow = true;
-			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (0x0004)) != 0)
+			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (byte)PortAlarms.voltageLow) != 0)
 				alarmState.VoltageLow = true;
-			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (0x0008)) != 0)
+			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (byte)PortAlarms.targetLow) != 0)
 				alarmState.TargetLow = true;
-			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (0x0010)) != 0)
+			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (byte)PortAlarms.targetHigh) != 0)
 				alarmState.TargetHigh = true;
-			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (0x0020)) != 0)
+			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (byte)PortAlarms.voltageOn) != 0)
 				alarmState.VoltageOn = true;
-			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (0x0040)) != 0)
+			if ((m_pdu.Info.PortAlarms [(byte)(m_port)] & (byte)PortAlarms.shortCircuit) != 0)
 				alarmState.TargetShortCircuit = true;
 			if (state == PortStates.OverCurrent)
 				alarmState.OverCurrent = true;
@@ -63,17 +63,17 @@ namespace Gardezo.PDUCore
 			get { 
 				switch (m_port) {
 				case Port.Port1:
-					return m_pdu.GetADCValues () [4];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port1Cur];
 				case Port.Port2:
-					return m_pdu.GetADCValues () [5];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port2Cur];
 				case Port.Port3:
-					return m_pdu.GetADCValues () [6];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port3Cur];
 				case Port.Port4:
-					return m_pdu.GetADCValues () [7];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port4Cur];
 				case Port.Port5:
-					return m_pdu.GetADCValues () [8];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port5Cur];
 				case Port.Port6:
-					return m_pdu.GetADCValues () [9];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port6Cur];
 				default:
 					// Any port outside Port1 to Port6 throws.
 					throw new Exception ("Invalid port");
@@ -85,17 +85,17 @@ namespace Gardezo.PDUCore
 			get {
 				switch (m_port) {
 				case Port.Port1:
-					return m_pdu.GetADCValues () [10];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port1Volt];
 				case Port.Port2:
-					return m_pdu.GetADCValues () [11];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port2Volt];
 				case Port.Port3:
-					return m_pdu.GetADCValues () [12];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port3Volt];
 				case Port.Port4:
-					return m_pdu.GetADCValues () [13];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port4Volt];
 				case Port.Port5:
-					return m_pdu.GetADCValues () [14];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port5Volt];
 				case Port.Port6:
-					return m_pdu.GetADCValues () [15];
+					return m_pdu.GetADCValues () [(int)ADCValues.Port6Volt];
 				default:
 					throw new Exception ("Invalid port");
 				}
