@@ -127,7 +127,7 @@ namespace Gardezo.PDUCore
 		/// straight to the device.
 		/// </summary>
 		public ushort TargetCurrent_mA {
-			get { return (ushort)m_pdu.GetPortParamater (m_port, PortParam.TargetCurrent_mA); }
+			get { return m_pdu.GetPortParamater (m_port, PortParam.TargetCurrent_mA); }
 			set { m_pdu.SetPortParamater (m_port, PortParam.TargetCurrent_mA, value); }
 	
 		}
@@ -299,7 +299,7 @@ namespace Gardezo.PDUCore
 
 		public PortStates State {	        
 			get {
-				return (PortStates)m_pdu.GetPortState (m_port);
+				return m_pdu.GetPortState (m_port);
 			}
 		}
 
@@ -324,66 +324,65 @@ namespace Gardezo.PDUCore
 		/// </summary>
 		public void RefreshFromPDU (PortParam portParam)
 		{
-			// The value is truncated to ushort before it is stored.
-			ushort param = (ushort)m_pdu.GetPortParamater (m_port, portParam);
+			ushort value = m_pdu.GetPortParamater (m_port, portParam);
  	        switch (portParam)
 		{
                 case PortParam.NoLoadCurrent_mA:
-                    m_noLoadCurrent_mA = param;
+                    m_noLoadCurrent_mA = value;
                     break;
                 case PortParam.ShutdownCurrent_mA:
-                    m_shutdownCurrent_mA = param;
+                    m_shutdownCurrent_mA = value;
                     break;
                 case PortParam.MinLearnableCurrent_mA:
-                    m_minLearnableCurrent_mA = param;
+                    m_minLearnableCurrent_mA = value;
                     break;
                 case PortParam.MaxLearnableCurrent_mA:
-                    m_maxLearnableCurrent_mA = param;
+                    m_maxLearnableCurrent_mA = value;
                     break;
                 case PortParam.CustMinLearnCurrent_mA:
-                    m_custMinLearnCurrent_mA = param;
+                    m_custMinLearnCurrent_mA = value;
                     break;
                 case PortParam.CustMaxLearnCurrent_mA:
-                    m_custMaxLearnCurrent_mA = param;
+                    m_custMaxLearnCurrent_mA = value;
                     break;
                 case PortParam.WindowHalfWidth_mA:
-                    m_windowHalfWidth_mA = param;
+                    m_windowHalfWidth_mA = value;
                     break;
                 case PortParam.WindowHysterisis_mA:
-                    m_windowHysterisis_mA = param;
+                    m_windowHysterisis_mA = value;
                     break;
                 case PortParam.VoltageOkThreshold_mV:
-                    m_voltageOkThreshold_mV = param;
+                    m_voltageOkThreshold_mV = value;
                     break;
                 case PortParam.ShutdownVoltage_mV:
-                    m_shutdownVoltage_mV = param;
+                    m_shutdownVoltage_mV = value;
                     break;
                 case PortParam.DisabledVoltage_mV:
-                    m_disabledVoltage_mV = param;
+                    m_disabledVoltage_mV = value;
                     break;
                 case PortParam.AlarmOnDelay_ms:
-                    m_alarmOnDelay_ms = param;
+                    m_alarmOnDelay_ms = value;
                     break;
                 case PortParam.AlarmOffDelay_ms:
-                    m_alarmOffDelay_ms = param;
+                    m_alarmOffDelay_ms = value;
                     break;
                 case PortParam.OvercurrentRetries:
-                    m_overcurrentRetries = param;
+                    m_overcurrentRetries = value;
                     break;
                 case PortParam.OvercurrentTimeout_s:
-                    m_overcurrentTimeout_s = param;
+                    m_overcurrentTimeout_s = value;
                     break;
                 case PortParam.ShortCircuitRetries:
-                    m_shortCircuitRetries = param;
+                    m_shortCircuitRetries = value;
                     break;
                 case PortParam.ShortCircuitTimeout_s:
-                    m_shortCircuitTimeout_s = param;
+                    m_shortCircuitTimeout_s = value;
                     break;
                 case PortParam.UnderVoltageRetries:
-                    m_underVoltageRetries = param;
+                    m_underVoltageRetries = value;
                     break;
                 case PortParam.UnderVoltageTimeout_s:
-                    m_underVoltageTimeout_s = param;
+                    m_underVoltageTimeout_s = value;
                     break;
 
             }

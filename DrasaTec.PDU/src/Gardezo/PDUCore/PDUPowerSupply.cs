@@ -162,9 +162,9 @@ namespace Gardezo.PDUCore
         {
             get
             {
-                // The PDU returns a raw value that is cast without a range check, so an unknown
-                // code becomes an unnamed PsuStates value.
-                return (PDU_1.PsuStates)m_pdu.GetPsuState(m_psu);
+                // The client casts the state byte without a range check, so an unknown code
+                // becomes an unnamed PsuStates value.
+                return m_pdu.GetPsuState(m_psu);
             }
         }
 
@@ -521,75 +521,73 @@ namespace Gardezo.PDUCore
         /// </summary>
         public void RefreshFromPDU(PDU_1.PsuParam psuParam)
         {
-            // The PDU value is truncated to 16 bits with an unchecked cast; a value above 65535
-            // wraps, for example 65537 becomes 1.
-            ushort temp16 = (ushort)m_pdu.GetPsuParamater(m_psu, psuParam);
+            ushort value = m_pdu.GetPsuParamater(m_psu, psuParam);
 
             // A parameter with no case here is still read from the PDU but its value is dropped.
             switch (psuParam)
             {
                 case PDU_1.PsuParam.Target_mV:
-                    m_target_mV = temp16;
+                    m_target_mV = value;
                     break;
                 case PDU_1.PsuParam.TargetTolerance_mV:
-                    m_targetTolerance_mV = temp16;
+                    m_targetTolerance_mV = value;
                     break;
                 case PDU_1.PsuParam.TargetMin_mV:
-                    m_targetMin_mV = temp16;
+                    m_targetMin_mV = value;
                     break;
                 case PDU_1.PsuParam.TargetMax_mV:
-                    m_targetMax_mV = temp16;
+                    m_targetMax_mV = value;
                     break;
                 case PDU_1.PsuParam.PwmMin:
-                    m_pwmMin = temp16;
+                    m_pwmMin = value;
                     break;
                 case PDU_1.PsuParam.PwmMax:
-                    m_pwmMax = temp16;
+                    m_pwmMax = value;
                     break;
                 case PDU_1.PsuParam.VoltageSwUnder_mV:
-                    m_voltageSwUnder_mV = temp16;
+                    m_voltageSwUnder_mV = value;
                     break;
                 case PDU_1.PsuParam.VoltageExcessive_mV:
-                    m_voltageExcessive_mV = temp16;
+                    m_voltageExcessive_mV = value;
                     break;
                 case PDU_1.PsuParam.FanOnTemp_0p1deg:
-                    m_fanOnTemp_0p1deg = temp16;
+                    m_fanOnTemp_0p1deg = value;
                     break;
                 case PDU_1.PsuParam.FanOffTemp_0p1deg:
-                    m_fanOffTemp_0p1deg = temp16;
+                    m_fanOffTemp_0p1deg = value;
                     break;
                 case PDU_1.PsuParam.MaxTemp_0p1deg:
-                    m_maxTemp_0p1deg = temp16;
+                    m_maxTemp_0p1deg = value;
                     break;
                 case PDU_1.PsuParam.ShutdownTemp_0p1deg:
-                    m_shutdownTemp_0p1deg = temp16;
+                    m_shutdownTemp_0p1deg = value;
                     break;
                 case PDU_1.PsuParam.ShutdownCurrent_mA:
-                    m_shutdownCurrent_mA = temp16;
+                    m_shutdownCurrent_mA = value;
                     break;
                 case PDU_1.PsuParam.AlarmOnDelay_ms:
-                    m_alarmOnDelay_ms = temp16;
+                    m_alarmOnDelay_ms = value;
                     break;
                 case PDU_1.PsuParam.AlarmOffDelay_ms:
-                    m_alarmOffDelay_ms = temp16;
+                    m_alarmOffDelay_ms = value;
                     break;
                 case PDU_1.PsuParam.OvercurrentRetries:
-                    m_overcurrentRetries = temp16;
+                    m_overcurrentRetries = value;
                     break;
                 case PDU_1.PsuParam.OvercurrentTimeout_s:
-                    m_overcurrentTimeout_s = temp16;
+                    m_overcurrentTimeout_s = value;
                     break;
                 case PDU_1.PsuParam.OverVoltageRetries:
-                    m_overVoltageRetries = temp16;
+                    m_overVoltageRetries = value;
                     break;
                 case PDU_1.PsuParam.OverVoltageTimeout_s:
-                    m_overVoltageTimeout_s = temp16;
+                    m_overVoltageTimeout_s = value;
                     break;
                 case PDU_1.PsuParam.UnderVoltageRetries:
-                    m_underVoltageRetries = temp16;
+                    m_underVoltageRetries = value;
                     break;
                 case PDU_1.PsuParam.UnderVoltageTimeout_s:
-                    m_underVoltageTimeout_s = temp16;
+                    m_underVoltageTimeout_s = value;
                     break;
             }
         }
