@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.IO;
 using System.Reflection;
 using System.Threading;
 using Mirotix.Platform;
@@ -21,7 +20,7 @@ namespace DrasaTec.PDU_1
 		/// <summary>
 		/// Logger object to send message to
 		/// </summary>
-		private Logger _Logger = new Logger((StreamWriter) null, true);
+		private Logger _Logger = new Logger(null, true);
 
 		/// <summary>
 		/// Protocol core handling the connection.

@@ -552,7 +552,7 @@ namespace DrasaTec.PDU_1
 			}
 			catch (Exception e)
 			{
-				Log ("Read Exception: {0}", new object[] { e.ToString () });
+				Log ("Read Exception: {0}", e.ToString ());
 			}
 
 			return 0;
@@ -570,7 +570,7 @@ namespace DrasaTec.PDU_1
 			}
 			catch (Exception e)
 			{
-				Log ("Write Exception: {0}", new object[] { e.ToString () });
+				Log ("Write Exception: {0}", e.ToString ());
 			}
 		}
 
@@ -615,7 +615,7 @@ namespace DrasaTec.PDU_1
 				{ }
 				catch (Exception e)
 				{
-					Log ("Poll Exception: {0}", new object[] {e.ToString ()});
+					Log ("Poll Exception: {0}", e.ToString ());
 				}
 			}
 		}
