@@ -50,9 +50,10 @@ namespace DrasaTec.PDU_1
 		/// settings.  The syntax must be
 		/// "parameter1=value1;parameter2=value2..."  Valid parameter/value settings
 		/// and their defaults are: [required] Stream=stream (serial, pdp, or ftusb),
-		/// [serial] Port=port (COM1), [serial] Baud=baud (115200), [serial] Timeout=
-		/// timeout in milliseconds (5000), [pdp] IP=receiving server IP address
-		/// (127.0.0.1), [pdp] Connect=client connection port (60001). </param>
+		/// Debug=true or false (false), [serial] PortName=port (required),
+		/// [serial, ftusb] BaudRate=baud (9600), [ftusb] SerialNumber=device serial
+		/// (required), [pdp] Host=local address (required), [pdp] Port=local port
+		/// (required). </param>
 		public void Accept(string connectionString)
 		{
 			// A missing Stream parameter makes stream null, so none of the comparisons match and
