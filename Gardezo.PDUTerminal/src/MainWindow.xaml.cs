@@ -428,7 +428,7 @@ namespace Gardezo.PDUTerminal
             DrasaTec.PDU_1.PsuFault psuFaultLog = m_pduManager.LastPowerSupplyFault;
             TimeSpan psuOffTime = new TimeSpan(psuFaultLog.faultTime.Days, psuFaultLog.faultTime.Hours, psuFaultLog.faultTime.Minutes, psuFaultLog.faultTime.Seconds);
 
-            // A last-fault record in state OK is treated as no fault logged.
+            // A last-fault record in state Enabled is treated as no fault logged.
             if (psuFaultLog.state == DrasaTec.PDU_1.PsuStates.Enabled)
             {
                 lbl_lastPsuFault.Content = "None";
@@ -453,7 +453,7 @@ namespace Gardezo.PDUTerminal
             // first update.
             lbl_fanOnTime.Content = fanOnTime.ToString(@"c");
 
-            // Any mode other than FixedCurrent is shown as Learning.
+            // Any mode other than Fixed is shown as Learning.
             if (m_pduManager.OperatingMode == DrasaTec.PDU_1.Modes.Fixed)
             {
                 btn_Mode.Content = "MODE:= Fixed";
@@ -552,7 +552,7 @@ namespace Gardezo.PDUTerminal
                     List<DrasaTec.PDU_1.PsuStates> psuStateVals = new List<DrasaTec.PDU_1.PsuStates>();
                     List<DrasaTec.PDU_1.PortStates> portStateVals = new List<DrasaTec.PDU_1.PortStates>();
 
-                    // The set handlers use PSUI to mean every supply, so it is skipped here. The
+                    // The set handlers use AllPsus to mean every supply, so it is skipped here. The
                     // list holds one state per individual supply, in ascending enum value.
                     foreach (DrasaTec.PDU_1.Psu psu in Enum.GetValues(typeof(DrasaTec.PDU_1.Psu)))
                     {
@@ -790,7 +790,7 @@ namespace Gardezo.PDUTerminal
 
                 // Entries 0 to 5 of the port list go to label69 to label74, and entries 0 and 1 of
                 // the supply list go to label75 and label76. The order is the ascending enum order
-                // used in OnUpdateTimer, with All and PSUI left out.
+                // used in OnUpdateTimer, with AllPorts and AllPsus left out.
                 label69.Content = portStateVals[0].ToString();
                 label70.Content = portStateVals[1].ToString();
                 label71.Content = portStateVals[2].ToString();
@@ -977,7 +977,7 @@ namespace Gardezo.PDUTerminal
         }
 
         /// <summary>
-        /// Writes the chosen parameter to one supply, or to every supply when PSUI is selected.
+        /// Writes the chosen parameter to one supply, or to every supply when AllPsus is selected.
         /// Only the single-supply path reads the value back into the editor. The Save button turns
         /// red and enabled to show changes not yet saved to EEPROM.
         /// </summary>
@@ -1010,7 +1010,7 @@ namespace Gardezo.PDUTerminal
         }
 
         /// <summary>
-        /// Writes the chosen parameter to one port, or to every port when All is selected. Only the
+        /// Writes the chosen parameter to one port, or to every port when AllPorts is selected. Only the
         /// single-port path reads the value back. The Save button is marked until the next save.
         /// </summary>
         private void btn_setPortParam_Click(object sender, RoutedEventArgs e)
@@ -1102,7 +1102,7 @@ namespace Gardezo.PDUTerminal
 
         /// <summary>
         /// Reads one parameter of one supply fresh from the device, then copies it into the editor.
-        /// Nothing happens unless the status label reads "Ready". PSUI, which the set handlers
+        /// Nothing happens unless the status label reads "Ready". AllPsus, which the set handlers
         /// treat as every supply, is read through the enum's zero value, so the editor shows a
         /// single supply's setting. A parameter missing from the switch is refreshed but leaves the
         /// editor unchanged.
@@ -1433,7 +1433,7 @@ namespace Gardezo.PDUTerminal
 
         /// <summary>
         /// Routes a PSU parameter to the matching property of that supply's object; parameters
-        /// missing from the switch are ignored. PSUI is not expanded here, because callers send it
+        /// missing from the switch are ignored. AllPsus is not expanded here, because callers send it
         /// to SetAllPsusParameter first.
         /// </summary>
         private void SetParam(DrasaTec.PDU_1.Psu psu, DrasaTec.PDU_1.PsuParam psuParam, ushort paramValue)
@@ -1622,7 +1622,7 @@ namespace Gardezo.PDUTerminal
         }
 
         /// <summary>
-        /// PSUI goes to SetAllPsusParameter and a single supply to SetParam; either way the change
+        /// AllPsus goes to SetAllPsusParameter and a single supply to SetParam; either way the change
         /// is saved to EEPROM at once.
         /// </summary>
         private void SetAndWriteParameter(DrasaTec.PDU_1.Psu psu, DrasaTec.PDU_1.PsuParam param, ushort value)
@@ -1733,7 +1733,7 @@ namespace Gardezo.PDUTerminal
         }
 
         /// <summary>
-        /// Only MajorFaultRetries is compared; every other common parameter counts as unchanged.
+        /// Only MajorFaultRetry_min is compared; every other common parameter counts as unchanged.
         /// </summary>
         private bool CheckChanged(ushort newValue, DrasaTec.PDU_1.CommonParam param)
         {
@@ -2702,8 +2702,8 @@ namespace Gardezo.PDUTerminal
 
 
         /// <summary>
-        /// Reads the current mode from the manager, so any mode other than FixedCurrent switches to
-        /// FixedCurrent. The caption is set only here and in OnOpened.
+        /// Reads the current mode from the manager, so any mode other than Fixed switches to
+        /// Fixed. The caption is set only here and in OnOpened.
         /// </summary>
         private void btn_Mode_Click(object sender, RoutedEventArgs e)
         {
