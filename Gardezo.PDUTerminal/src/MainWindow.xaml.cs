@@ -754,12 +754,12 @@ namespace Gardezo.PDUTerminal
 
                 // Raw ADC values 4 to 9 go to these labels, so GetADCValues must return at least
                 // ten values or the update stops here.
-                label79.Content = adcVals[4].ToString();
-                label80.Content = adcVals[5].ToString();
-                label81.Content = adcVals[6].ToString();
-                label82.Content = adcVals[7].ToString();
-                label83.Content = adcVals[8].ToString();
-                label85.Content = adcVals[9].ToString();
+                label79.Content = adcVals[(int)DrasaTec.PDU_1.ADCValues.Port1Cur].ToString();
+                label80.Content = adcVals[(int)DrasaTec.PDU_1.ADCValues.Port2Cur].ToString();
+                label81.Content = adcVals[(int)DrasaTec.PDU_1.ADCValues.Port3Cur].ToString();
+                label82.Content = adcVals[(int)DrasaTec.PDU_1.ADCValues.Port4Cur].ToString();
+                label83.Content = adcVals[(int)DrasaTec.PDU_1.ADCValues.Port5Cur].ToString();
+                label85.Content = adcVals[(int)DrasaTec.PDU_1.ADCValues.Port6Cur].ToString();
 
                 // pwmVals must hold at least two values: index 0 for PSU 1 and index 1 for PSU 2.
                 label23.Content = pwmVals[0].ToString();
