@@ -143,103 +143,11 @@ namespace Mirotix.Platform
 
         #region Outboard Communications
 
-        private USBDetectorEventHandler m_deviceAdded;
-        private USBDetectorEventHandler m_deviceRemoved;
+        public event USBDetectorEventHandler DeviceAdded;
 
-        /// <summary>
-        /// Lock-free add: retries until no other thread replaced the delegate between the read and
-        /// the swap, so concurrent subscriptions are never lost.
-        /// </summary>
-        public event USBDetectorEventHandler DeviceAdded
-        {
-            add
-            {
-                USBDetectorEventHandler temp;
-                USBDetectorEventHandler res;
-                do
-                {
-                    temp = m_deviceAdded;
-                    USBDetectorEventHandler comparand = (USBDetectorEventHandler)Delegate.Combine(temp, value);
-                    res = Interlocked.CompareExchange(ref m_deviceAdded, comparand, temp);
-                }
-                while (temp != res);
-            }
-            // Same compare-and-swap retry as add; removing a handler that was never added leaves
-            // the list unchanged.
-            remove
-            {
-                USBDetectorEventHandler temp;
-                USBDetectorEventHandler res;
-                do
-                {
-                    temp = m_deviceAdded;
-                    USBDetectorEventHandler comparand = (USBDetectorEventHandler)Delegate.Remove(temp, value);
-                    res = Interlocked.CompareExchange(ref m_deviceAdded, comparand, temp);
-                }
-                while (temp != res);
-            }
+        public event USBDetectorEventHandler DeviceRemoved;
 
-        }
-
-        public event USBDetectorEventHandler DeviceRemoved
-        {
-            add
-            {
-                USBDetectorEventHandler temp;
-                USBDetectorEventHandler res;
-                do
-                {
-                    temp = m_deviceRemoved;
-                    USBDetectorEventHandler comparand = (USBDetectorEventHandler)Delegate.Combine(temp, value);
-                    res = Interlocked.CompareExchange(ref m_deviceRemoved, comparand, temp);
-                }
-                while (temp != res);
-            }
-            remove
-            {
-                USBDetectorEventHandler temp;
-                USBDetectorEventHandler res;
-                do
-                {
-                    temp = m_deviceRemoved;
-                    USBDetectorEventHandler comparand = (USBDetectorEventHandler)Delegate.Remove(temp, value);
-                    res = Interlocked.CompareExchange(ref m_deviceRemoved, comparand, temp);
-                }
-                while (temp != res);
-            }
-
-        }
-
-        private EventHandler m_devicesChanged;
-
-        public event EventHandler DevicesChanged
-        {
-            add
-            {
-                EventHandler temp;
-                EventHandler res;
-                do
-                {
-                    temp = m_devicesChanged;
-                    EventHandler comparand = (EventHandler)Delegate.Combine(temp, value);
-                    res = Interlocked.CompareExchange(ref m_devicesChanged, comparand, temp);
-                }
-                while (temp != res);
-            }
-            remove
-            {
-                EventHandler temp;
-                EventHandler res;
-                do
-                {
-                    temp = m_devicesChanged;
-                    EventHandler comparand = (EventHandler)Delegate.Remove(temp, value);
-                    res = Interlocked.CompareExchange(ref m_devicesChanged, comparand, temp);
-                }
-                while (temp != res);
-            }
-
-        }
+        public event EventHandler DevicesChanged;
 
         #endregion
 
@@ -279,7 +187,7 @@ namespace Mirotix.Platform
                         {
                             // The field is read once into a local so a concurrent unsubscribe
                             // between the null check and the call cannot cause a null call.
-                            EventHandler handler = this.m_devicesChanged;
+                            EventHandler handler = this.DevicesChanged;
                             if (handler != null)
                             {
                                 handler(this, EventArgs.Empty);
@@ -310,7 +218,7 @@ namespace Mirotix.Platform
                         // LParam before the message buffer is released.
                         ThreadPool.QueueUserWorkItem(new WaitCallback(delegate (object a)
                         {
-                            USBDetectorEventHandler handler = this.m_deviceAdded;
+                            USBDetectorEventHandler handler = this.DeviceAdded;
                             if (handler != null)
                             {
                                 handler(name);
@@ -339,7 +247,7 @@ namespace Mirotix.Platform
 
                         ThreadPool.QueueUserWorkItem(new WaitCallback(delegate (object a)
                         {
-                            USBDetectorEventHandler handler = this.m_deviceRemoved;
+                            USBDetectorEventHandler handler = this.DeviceRemoved;
 				            if (handler != null)
 				            {
                                 handler(name2);
