@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Threading;
 
 namespace Mirotix.Platform.Collections
 {
@@ -27,36 +26,7 @@ namespace Mirotix.Platform.Collections
 
         private object m_syncRoot = new Object();
 
-        private NotifyCollectionChangedEventHandler CollectionChangedEvent;
-        public event NotifyCollectionChangedEventHandler CollectionChanged
-        {
-            add
-            {
-                NotifyCollectionChangedEventHandler temp;
-                NotifyCollectionChangedEventHandler res;
-                do
-                {
-                    temp = CollectionChangedEvent;
-                    NotifyCollectionChangedEventHandler comparand = (NotifyCollectionChangedEventHandler)Delegate.Combine(temp, value);
-                    res = Interlocked.CompareExchange(ref CollectionChangedEvent, comparand, temp);
-                }
-                while (temp != res);
-            }
-            remove
-            {
-                NotifyCollectionChangedEventHandler temp;
-                NotifyCollectionChangedEventHandler res;
-                do
-                {
-                    temp = CollectionChangedEvent;
-                    NotifyCollectionChangedEventHandler comparand = (NotifyCollectionChangedEventHandler)Delegate.Remove(temp, value);
-                    res = Interlocked.CompareExchange(ref CollectionChangedEvent, comparand, temp);
-                }
-                while (temp != res);
-            }
-
-        }
-
+        public event NotifyCollectionChangedEventHandler CollectionChanged;
 
         public object SyncRoot
         {
@@ -246,9 +216,8 @@ namespace Mirotix.Platform.Collections
             T[] res;
             lock (SyncRoot)
             {
-                var tmp = new T[Count];
-                CopyTo(tmp, 0);
-                res = tmp;
+                res = new T[Count];
+                CopyTo(res, 0);
             }
             return res;
         }
@@ -264,7 +233,7 @@ namespace Mirotix.Platform.Collections
         {
             // Read once so a handler removed on another thread cannot leave a null between check
             // and call.
-            NotifyCollectionChangedEventHandler temp = CollectionChangedEvent;
+            NotifyCollectionChangedEventHandler temp = CollectionChanged;
             if (temp != null)
                 temp(this, new NotifyCollectionChangedEventArgs(
                     action, newItems, newStartingIndex,
