@@ -169,10 +169,8 @@ namespace Mirotix.Platform
             s_hashLocksStack.Add(obj, new Hashtable());
           }
 
-          int num = 0;
           foreach (object o in hashLocks.Keys)
           {
-            num++;
             // Every other lock currently held by this thread is compared against the new one.
             if (!(object.ReferenceEquals(o, obj)))
             {
