@@ -12,7 +12,7 @@ namespace Mirotix.Platform
         /// Holds whatever was passed in; null is stored as given and returned unchanged by the
         /// Exception property.
         /// </summary>
-        private Exception m_e;
+        private Exception m_exception;
 
         /// <summary>
         /// ExceptionEventArgs constructor
@@ -24,7 +24,7 @@ namespace Mirotix.Platform
         {
             // No copy or validation is made, so handlers see the same exception instance the
             // raiser passed.
-            m_e = e;
+            m_exception = e;
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace Mirotix.Platform
         {
             get
             {
-                return m_e;
+                return m_exception;
             }
         }
     }
