@@ -38,12 +38,12 @@ namespace Mirotix.Platform
         // Percentage of the source read so far, not of compressed output; for a 100000 byte file
         // after 32768 bytes this is 32. An empty source never reaches this line, so there is no
         // division by zero.
-        int i = (int)(sourceFile.Position * 100L / sourceFile.Length);
+        int percentage = (int)(sourceFile.Position * 100L / sourceFile.Length);
 
         // Only report an event if we have a new percentage
-        if (reportedPercentage != i)
+        if (reportedPercentage != percentage)
         {
-          reportedPercentage = i;
+          reportedPercentage = percentage;
           // Report progress to whoever is listening
           RaiseCompressProgressEvent(reportedPercentage);
         }
