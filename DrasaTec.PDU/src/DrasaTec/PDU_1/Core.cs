@@ -79,8 +79,10 @@ namespace DrasaTec.PDU_1
             if (m_link.IsOpen())
             {
                 string versionString = string.Format("{0};{1};{2}", versionInfo.ProtocolName, versionInfo.ProtocolVersion, versionInfo.SoftwareVersion );
-                m_link.SendMessage(Encoding.ASCII.GetBytes(versionString));
+                // Established before the version goes out, so a request the client sends as soon
+                // as it has the version is not dropped.
                 m_state = State.ESTABLISHED;
+                m_link.SendMessage(Encoding.ASCII.GetBytes(versionString));
             }
         }
 
